@@ -131,7 +131,7 @@ public static class Beats
                 // minUs guards against a beat that falls very close to t.
                 long want = Math.Max(minUs, beatsTimeline[bi] - t);
                 c.DurationUs = want;
-                c.OutUs = c.In + want;
+                c.Out = c.In + want;
                 t += want;
                 done++;
             }
