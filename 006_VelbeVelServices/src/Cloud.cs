@@ -52,7 +52,7 @@ public sealed class CloudException : Exception
 /// <summary>Cloud klient. Token sa uklada do cloud.json.</summary>
 public sealed class Cloud
 {
-    public const string Api = "https://app.clipsync.example/api/velbevel-cloud.php";
+    public static string Api => Environment.GetEnvironmentVariable("VELBEVEL_CLOUD_API") ?? "https://app.clipsync.example/api/velbevel-cloud.php";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
     private const int Chunk = 4 * 1024 * 1024;
     public const string PhotoAspect = "photo";
@@ -236,14 +236,14 @@ public sealed class Cloud
 
     /// <summary>Nahrava uz zabaleny .velbevel subor.</summary>
     public async Task<CloudProject> UploadFileAsync(string pkg, string projectId, string name,
-        long durationUs, string? aspect,
+        long durationUs, string? kind,
         IProgress<(double Fraction, string Phase)>? progress = null, CancellationToken ct = default)
     {
         if (Token is null) throw new CloudException("Najprv sa prihlas.");
         var size = new FileInfo(pkg).Length;
         var begin = await CallAsync("upload_begin", HttpMethod.Post, new
         {
-            id = projectId, name, size, modified = "", durationUs, aspect,
+            id = projectId, name, size, modified = "", durationUs, aspect = kind,
         }, ct: ct);
         var uploadId = begin.GetProperty("uploadId").GetString()!;
         // The chunk size is the smaller of 4 MiB and the server's chunkBytes. For example, a
@@ -378,7 +378,7 @@ public sealed class Cloud
 
     // ---- Zdielanie ----
 
-    public async Task<CloudProject> ShareAsync(string id, string email)
+    public async Task<CloudProject> ShareAsync(string id, string? email = null)
     {
         var d = await CallAsync("share", HttpMethod.Post, new { id, email });
         await RefreshAsync();
@@ -387,7 +387,7 @@ public sealed class Cloud
         return JsonSerializer.Deserialize<CloudProject>(d.GetProperty("project"), Device.Json)!;
     }
 
-    public async Task<CloudProject> UnshareAsync(string id, string email)
+    public async Task<CloudProject> UnshareAsync(string id, string? email = null)
     {
         var d = await CallAsync("unshare", HttpMethod.Post, new { id, email });
         await RefreshAsync();

@@ -10,7 +10,7 @@ namespace VelbeVel.Services;
 /// </summary>
 public sealed class License
 {
-    public const string Endpoint = "https://solvedor.example/api/licenses.php";
+    public static string Endpoint => Environment.GetEnvironmentVariable("VELBEVEL_LICENSE_ENDPOINT") ?? "https://solvedor.example/api/licenses.php";
 
     public static string AppId { get; set; } = "velbevel";
     public static string? StateDir { get; set; }

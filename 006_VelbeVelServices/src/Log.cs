@@ -11,7 +11,7 @@ namespace VelbeVel.Services;
 /// </summary>
 public static class Log
 {
-    public const string Endpoint = "https://app.solvedor.example/api/velbevel-log.php";
+    public static string Endpoint => Environment.GetEnvironmentVariable("VELBEVEL_LOG_ENDPOINT") ?? "https://app.solvedor.example/api/velbevel-log.php";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
     private static readonly ConcurrentQueue<Dictionary<string, object?>> Queue = new();

@@ -22,7 +22,7 @@ public sealed class RemoteVersion
 
 public static class Update
 {
-    public static string VersionUrl { get; set; } = "https://app.solvedor.example/downloads/velbevel/version-cs.json";
+    public static string VersionUrl { get => Environment.GetEnvironmentVariable("VELBEVEL_UPDATE_URL") ?? field; set; } = "https://app.solvedor.example/downloads/velbevel/version-cs.json";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
