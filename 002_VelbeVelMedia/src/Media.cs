@@ -277,7 +277,8 @@ public sealed class VideoStream : IDisposable
             PipeTransmissionMode.Byte, PipeOptions.None, 32 * 1024 * 1024, 0);
         var ss = (StartUs / 1e6).ToString("0.000000", System.Globalization.CultureInfo.InvariantCulture);
         var fpsArg = fps.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
-        var pipePath = @"\\.\pipe\" + pipeName;
+        var pipePath = OperatingSystem.IsWindows() ? @"\\.\pipe\" + pipeName
+            : "unix:" + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CoreFxPipe_" + pipeName); // .NET na Unixe: socket
         var args = $"-hide_banner -v error -nostdin -ss {ss} -i \"{path}\" -an -sn " +
                    $"-vf \"fps={fpsArg},scale={Width}:{Height}\" -f rawvideo -pix_fmt bgra -y \"{pipePath}\"";
         var psi = new ProcessStartInfo(FFmpeg.Path_, args)

@@ -5,7 +5,7 @@ namespace VelbeVel.Media;
 public static class ModelCatalog
 {
     /// <summary>Zrkadlo: ModelCatalog.Mirror + polozka.File.</summary>
-    public const string Mirror = "https://models.example/downloads/velbevel/models/";
+    public static string Mirror { get; set; } = Environment.GetEnvironmentVariable("VELBEVEL_MODEL_MIRROR") ?? "https://models.example/downloads/velbevel/models/";
 
     /// <summary>
     /// MinBytes is the size threshold below which a file counts as incomplete or wrong; Bytes is
