@@ -4,7 +4,7 @@ using VelbeVel.Services;
 
 namespace PhotoCore.Editor;
 
-/// <summary>Nastavenia AI sluzieb: vlastny OpenAI kluc (settings.json), licencia SolveDor (License) a lokalne modely.</summary>
+/// <summary>Nastavenia AI sluzieb: vlastny OpenAI kluc (settings.json), licencia (License) a lokalne modely.</summary>
 public static class AiSettingsDialog
 {
     public static void Show(Window owner)
@@ -29,7 +29,7 @@ public static class AiSettingsDialog
         }));
         p.Children.Add(keyStatus);
 
-        p.Children.Add(Ui.Header("Licencia SolveDor (mesacny balik)"));
+        p.Children.Add(Ui.Header("Licencia (mesacny balik)"));
         var state = Ui.Dim("");
         void ShowState(string? extra = null) => state.Text =
             (license.Locked ? "Licencia nie je aktivna" : "Stav: " + license.Status)
