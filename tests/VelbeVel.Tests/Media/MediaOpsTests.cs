@@ -1,0 +1,31 @@
+using VelbeVel.Media;
+using static VelbeVel.Tests.Media.TestMedia;
+
+namespace VelbeVel.Tests.Media;
+
+public class MediaOpsTests
+{
+    [Fact]
+    public async Task StabilizeDenoiseNormalizeAndGif()
+    {
+        var p = NewProject();
+        var (video, tone) = (await Add(p, Video), await Add(p, Tone));
+        var last = 0.0;
+        var prog = new Progress<(double p, string stage)>(x => last = Math.Max(last, x.p));
+        var stab = await MediaOps.StabilizeAsync(p, video, 0.5, prog, default);
+        Assert.Equal(("video", 160, true), (stab.Kind, stab.Width, stab.HasAudio));
+        Assert.EndsWith("(stab)", stab.Name);
+        var den = await MediaOps.DenoiseAsync(p, tone, 0.5, null, default);
+        Assert.Equal("audio", den.Kind);
+        Assert.EndsWith("-denoise.m4a", den.Uri);
+        var norm = await MediaOps.NormalizeAsync(p, video, null, default);
+        Assert.Equal(("video", true), (norm.Kind, norm.HasAudio));
+        foreach (var s in new[] { stab, den, norm }) Assert.InRange(s.DurationUs, 900_000, 2_100_000);
+        var gif = Temp("clip.gif");
+        await MediaOps.GifAsync(Video, gif, 80, 5, video.DurationUs, null, default);
+        var g = await FFmpeg.ProbeAsync(gif);
+        Assert.Equal((80, 45), (g.Width, g.Height));
+        Assert.True(last > 0.5);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => MediaOps.GifAsync(Temp("chyba.mp4"), gif, 80, 5, 0, null, default));
+    }
+}
