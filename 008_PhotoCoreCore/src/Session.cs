@@ -108,11 +108,24 @@ public sealed class Session : IDisposable
         return l!;
     }
 
-    private static Layer Place(Document d, SKBitmap bmp, string name, double x, double y, double scale)
+    /// Pixelova uprava vrstvy: bitmapa do noveho suboru, vrstva nan ukaze v jednom kroku (stary subor ostava pre undo).
+    public void SetLayerBitmap(string label, string layerId, SKBitmap bmp)
+    {
+        var file = SaveLayerFile(Doc, bmp);
+        Edit(label, d => d.Find(layerId)!.File = file);
+    }
+
+    private static string SaveLayerFile(Document d, SKBitmap bmp)
     {
         var file = Editing.NewId() + ".png";
         Directory.CreateDirectory(DocStore.LayersDir(d.Id));
         Raster.SavePng(bmp, DocStore.Resolve(d, file));
+        return file;
+    }
+
+    private static Layer Place(Document d, SKBitmap bmp, string name, double x, double y, double scale)
+    {
+        var file = SaveLayerFile(d, bmp);
         var l = new Layer { Id = Editing.NewId(), Name = name, Kind = "bitmap", File = file, X = x, Y = y,
             Width = bmp.Width, Height = bmp.Height, ScaleX = scale, ScaleY = scale };
         d.Layers.Add(l);
