@@ -12,6 +12,8 @@ public sealed class PcmSource : IDisposable
     MemoryMappedFile? _mmf;
     MemoryMappedViewAccessor? _view;
     readonly Task _decode;
+    // One decode per cache file at a time: AudioMixer.Prepare starts tempo 1 and the stretched one of the same file together
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, object> DecodeLocks = new();
     public string Path { get; }
     public double Tempo { get; }
     public bool Ready { get; private set; }
@@ -73,6 +75,7 @@ public sealed class PcmSource : IDisposable
             if (FFmpeg.Path_ == null || !File.Exists(Path)) { Ready=false; return; }
             Directory.CreateDirectory(Core.ProjectStore.CacheDir);
             var raw = System.IO.Path.Combine(Core.ProjectStore.CacheDir, FFmpeg.CacheKey(Path)+".pcm");
+            lock (DecodeLocks.GetOrAdd(raw, _ => new object()))
             if (!File.Exists(raw) || new FileInfo(raw).Length==0)
             {
                 // Decoding into a temp file and moving it into place means a crash or failed run

@@ -71,6 +71,22 @@ public class AudioTests
     }
 
     [Fact]
+    public async Task SpeedKeepsPitchOnFilesFirstUse()
+    {
+        for (int i = 0; i < 6; i++)   // kazda kopia je nova v cache: Prepare dekoduje tempo 1 aj 1,5 naraz
+        {
+            var p = NewProject();
+            var copy = Temp($"first-use-{Guid.NewGuid():N}.wav");
+            File.Copy(Tone, copy);
+            var c = Clip(await Add(p, copy), 0, S, "audio"); c.Speed = 1.5;
+            p.Track("audio").Clips.Add(c);
+            using var m = new AudioMixer(p);
+            await Task.WhenAll(m.Prepare());
+            Assert.InRange(Hz(Mix(m, 0, S), 0.1, 0.6), 432, 448);
+        }
+    }
+
+    [Fact]
     public async Task ReverbTailCarriesOnOnlyInContinuousPlayback()
     {
         var p = NewProject();
