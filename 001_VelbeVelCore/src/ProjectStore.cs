@@ -12,8 +12,9 @@ public static class ProjectStore
 {
     internal static readonly JsonSerializerOptions Json = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
-    // Create: bez neho vrati GetFolderPath "" pre chybajuci priecinok (napr. ~/.local/share na cistom Linuxe)
-    public static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "VelbeVel");
+    // Create: bez neho vrati GetFolderPath "" pre chybajuci priecinok (napr. ~/.local/share na cistom Linuxe);
+    // Root existuje hned, Log don pise este pred prvym prihlasenim
+    public static string Root => Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "VelbeVel")).FullName;
     public static string CacheDir => Directory.CreateDirectory(Path.Combine(Root, "cache")).FullName;
     public static string ImportDir => Directory.CreateDirectory(Path.Combine(Root, "imports")).FullName;
 

@@ -29,10 +29,15 @@ public class ClientTests
     public async Task LogWritesFileSendsBatchAndOpensTicket()
     {
         await Stand.Url;
-        Directory.CreateDirectory(ProjectStore.Root); // v programe ho zalozi License/Cloud
         var mark = "test-" + Guid.NewGuid().ToString("N");
-        Log.Info("test", mark);
-        Assert.Contains(mark, File.ReadAllText(Log.LocalPath));
+        var appData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("velbevel-fresh-").FullName);
+        try   // cisty stroj: priecinok VelbeVel este nie je
+        {
+            Log.Info("test", mark);
+            Assert.Contains(mark, File.ReadAllText(Log.LocalPath));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", appData); }
         await Log.FlushAsync();
         Assert.Contains(mark, File.ReadAllText(Path.Combine(Stand.Root, "log", "entries.jsonl")));
         var (ok, msg) = await Log.TicketAsync("Export padol", "popis", "ana@test.local");
