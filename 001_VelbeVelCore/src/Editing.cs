@@ -29,10 +29,10 @@ public static class Editing
         var c = f.Clip; long left = t - c.StartUs;
         var b = Copy(c);
         b.Id = NewId(); b.StartUs = t; b.DurationUs = c.EndUs - t; b.In = Project.SourceTimeUs(c, left);
-        // prechod a nabeh patria lavej casti, dobeh pravej
-        b.TransitionIn = null; b.FadeInUs = null;
-        b.Keyframes = Keyframes.Shift(c.Keyframes, -left);
-        c.DurationUs = left; c.Out = b.In; c.FadeOutUs = null;
+        // prechod, nabeh a vstupna animacia patria lavej casti, dobeh a vystupna pravej
+        b.TransitionIn = null; b.FadeInUs = null; b.AnimationIn = null;
+        b.Keyframes = KeysFrom(c.Keyframes, left);
+        c.DurationUs = left; c.Out = b.In; c.FadeOutUs = null; c.AnimationOut = null;
         f.Track.Clips.Insert(f.Track.Clips.IndexOf(c) + 1, b);
         return b;
     }
@@ -42,10 +42,24 @@ public static class Editing
     {
         if (Find(p, clipId) is not { } f || t <= f.Clip.StartUs || t >= f.Clip.EndUs) return false;
         var c = f.Clip; long d = t - c.StartUs;
-        if (edge == "start") { c.In = Project.SourceTimeUs(c, d); c.StartUs = t; c.DurationUs -= d; c.Keyframes = Keyframes.Shift(c.Keyframes, -d); }
+        if (edge == "start") { c.In = Project.SourceTimeUs(c, d); c.StartUs = t; c.DurationUs -= d; c.Keyframes = KeysFrom(c.Keyframes, d); }
         else if (edge == "end") { c.DurationUs = d; c.Out = Project.SourceTimeUs(c, d); }
         else return false;
         return true;
+    }
+
+    /// <summary>Keyframy od rezu cut (cas od startu klipu): hodnota kazdeho animovaneho kanala v reze ostane ako kluc na novom zaciatku.</summary>
+    private static List<Keyframe>? KeysFrom(List<Keyframe>? ks, long cut)
+    {
+        if (ks is null || ks.Count == 0) return null;
+        var at = Keyframes.At(ks, new Pose(0, 0, 1, 0, 1), cut);
+        var k = new Keyframe
+        {
+            AtUs = cut, X = ks.Any(f => f.X != null) ? at.X : null, Y = ks.Any(f => f.Y != null) ? at.Y : null,
+            Scale = ks.Any(f => f.Scale != null) ? at.Scale : null, RotationDeg = ks.Any(f => f.RotationDeg != null) ? at.RotationDeg : null,
+            Opacity = ks.Any(f => f.Opacity != null) ? at.Opacity : null,
+        };
+        return Keyframes.Shift(ks.Where(f => f.AtUs != cut).Append(k).OrderBy(f => f.AtUs).ToList(), -cut);
     }
 
     /// <summary>Odstrani klip; na hlavnej stope sa medzera zavrie.</summary>

@@ -54,6 +54,17 @@ public class ModelTests
         Assert.Equal(new[] { 0L, 1_500_000, 1_800_000 }, video.Clips.Select(c => c.StartUs));
         Assert.Equal(2_300_000, p.DurationUs);
 
+        // rez medzi klucmi: poza v reze ostane, dalsi kluc ostane na svojom mieste
+        var t1 = V(2 * S); t1.AnimationIn = "fade"; t1.AnimationOut = "pop";
+        t1.Keyframes = new() { new() { AtUs = 500_000, X = 0 }, new() { AtUs = 1_500_000, X = 1, Scale = 2 } };
+        p.Track("overlay").Clips.Add(t1);
+        var t2 = Editing.Split(p, t1.Id, S)!;
+        Assert.Equal(((string?)"fade", (string?)null, (string?)null, (string?)"pop"), (t1.AnimationIn, t1.AnimationOut, t2.AnimationIn, t2.AnimationOut));
+        Assert.Equal((0.5, 2.0), (Keyframes.At(t2.Keyframes, default, 0).X, Keyframes.At(t2.Keyframes, default, 0).Scale));
+        Assert.Equal(new long[] { 0, 500_000 }, t2.Keyframes!.Select(k => k.AtUs));
+        Assert.True(Editing.Trim(p, t2.Id, "start", 1_250_000));
+        Assert.InRange(Keyframes.At(t2.Keyframes, default, 0).X, 0.6, 0.9);
+
         var text = Editing.MakeTextClip(4 * S, S);
         p.Track("text").Clips.Add(text);
         Assert.True(Editing.Remove(p, piece.Id));
