@@ -28,7 +28,7 @@ public static class ProjectStore
 
     public static string ToUri(string path) => new Uri(Path.GetFullPath(path)).AbsoluteUri;
 
-    /// <summary>Zbali projekt a jeho lokalne media (zdroje, obrazky nalepiek, vodoznak, pozadie kresby) do pkg.</summary>
+    /// <summary>Zbali projekt a jeho lokalne media (zdroje, obrazky nalepiek, vodoznak, pozadie kresby, vlastne LUT) do pkg.</summary>
     public static void ExportPackage(Project project, string pkg, Action<string>? progress = null)
     {
         var p = Editing.Snapshot(project);
@@ -77,6 +77,8 @@ public static class ProjectStore
         {
             c.ImageUri = map(c.ImageUri);
             c.Background = map(c.Background); // farba ostane, map meni len subory
+            // vlastna LUT "custom:<cesta>": LutAssets cita cestu, nie URI
+            if (c.LutId?.StartsWith("custom:") == true && map(c.LutId[7..]) is { } lut) c.LutId = "custom:" + (LocalPath(lut) ?? lut);
         }
     }
 }

@@ -141,11 +141,12 @@ public class ModelTests
     {
         var dir = Directory.CreateTempSubdirectory("velbevel-pkg-").FullName;
         string Make(string name, byte b) { var f = Path.Combine(dir, name); File.WriteAllBytes(f, new[] { b, b, b }); return f; }
-        var video = Make("klip.mp4", 1); var logo = Make("logo.png", 2);
+        var video = Make("klip.mp4", 1); var logo = Make("logo.png", 2); var cube = Make("grade.cube", 3);
         var p = new Project { Name = "Vylet", Watermark = new() { Enabled = true, ImageUri = ProjectStore.ToUri(logo) } };
         p.Sources["v"] = new MediaSource { Id = "v", Uri = ProjectStore.ToUri(video) };
         p.Sources["w"] = new MediaSource { Id = "w", Uri = "https://example.invalid/x.mp4" };
         p.Track("video").Clips.Add(V(S));
+        p.Track("video").Clips[0].LutId = "custom:" + cube;
         p.Track("text").Clips.Add(new Clip { Id = "st", Kind = "sticker", ImageUri = ProjectStore.ToUri(logo) });
         p.Track("text").Clips.Add(new Clip { Id = "d", Kind = "drawing", Background = "#112233" });
 
@@ -153,7 +154,7 @@ public class ModelTests
         var msgs = new List<string>();
         ProjectStore.ExportPackage(p, pkg, msgs.Add);
         Assert.Equal(ProjectStore.ToUri(video), p.Sources["v"].Uri); // povodny projekt nezmeneny
-        File.Delete(video); File.Delete(logo);
+        File.Delete(video); File.Delete(logo); File.Delete(cube);
 
         var q = ProjectStore.ImportPackage(pkg, msgs.Add);
         Assert.Equal((p.Id, "Vylet", 1), (q.Id, q.Name, q.Track("video").Clips.Count));
@@ -162,6 +163,7 @@ public class ModelTests
         Assert.StartsWith(ProjectStore.ImportDir, local);
         Assert.Equal(new byte[] { 2, 2, 2 }, File.ReadAllBytes(ProjectStore.LocalPath(q.Watermark!.ImageUri)!));
         Assert.Equal(q.Watermark.ImageUri, q.Track("text").Clips[0].ImageUri);
+        Assert.Equal(new byte[] { 3, 3, 3 }, File.ReadAllBytes(q.Track("video").Clips[0].LutId!["custom:".Length..]));   // vlastna LUT
         Assert.Equal(("https://example.invalid/x.mp4", "#112233"), (q.Sources["w"].Uri, q.Track("text").Clips[1].Background));
         Assert.Contains(msgs, m => m.Contains("klip.mp4"));
 
