@@ -183,26 +183,7 @@ public sealed class HubWindow : Window
             var dup = new MenuItem { Header = "Duplikovat" };
             dup.Click += (_, _) =>
             {
-                // A JSON round trip gives a copy that shares no objects with the original. The
-                // copy then gets a new Id, so its files resolve into a separate layers folder.
-                var copy = DocStore.FromJson(DocStore.ToJson(d));
-                copy.Id = Editing.NewId();
-                copy.Name += " (kopia)";
-                // The copy's layers folder must exist before File.Copy writes into it.
-                Directory.CreateDirectory(DocStore.LayersDir(copy.Id));
-                // Distinct stops a file that several layers reference from being copied more than
-                // once. Referenced files that are missing from disk are skipped rather than
-                // failing the duplicate.
-                foreach (var f in DocStore.ReferencedFiles(d).Distinct())
-                {
-                    var src = DocStore.Resolve(d, f);
-                    // The same relative name is resolved against the original and against the
-                    // copy, so the copy's references stay valid. Overwrite is on because the
-                    // target folder may already hold a file with that name.
-                    if (File.Exists(src)) File.Copy(src, DocStore.Resolve(copy, f), true);
-                }
-                Editing.Touch(copy);
-                DocStore.Save(copy);
+                DocStore.Duplicate(d);
                 Rebuild();
             };
             var ren = new MenuItem { Header = "Premenovat" };

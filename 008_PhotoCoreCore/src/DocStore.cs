@@ -52,6 +52,36 @@ public static class DocStore
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }
 
+    /// Extra kluc CloudWindow: id projektu v cloude, kam ide dalsie nahratie dokumentu.
+    private const string CloudIdKey = "cloudProjectId";
+
+    /// Duplikat v hube: kopia so subormi vrstiev, bez cloud id (nahratie kopie neprepise original v cloude).
+    public static Document Duplicate(Document d)
+    {
+        // A JSON round trip gives a copy that shares no objects with the original. The
+        // copy then gets a new Id, so its files resolve into a separate layers folder.
+        var copy = DocStore.FromJson(DocStore.ToJson(d));
+        copy.Id = Editing.NewId();
+        copy.Name += " (kopia)";
+        // The copy's layers folder must exist before File.Copy writes into it.
+        Directory.CreateDirectory(DocStore.LayersDir(copy.Id));
+        // Distinct stops a file that several layers reference from being copied more than
+        // once. Referenced files that are missing from disk are skipped rather than
+        // failing the duplicate.
+        foreach (var f in DocStore.ReferencedFiles(d).Distinct())
+        {
+            var src = DocStore.Resolve(d, f);
+            // The same relative name is resolved against the original and against the
+            // copy, so the copy's references stay valid. Overwrite is on because the
+            // target folder may already hold a file with that name.
+            if (File.Exists(src)) File.Copy(src, DocStore.Resolve(copy, f), true);
+        }
+        copy.Extra?.Remove(CloudIdKey);
+        Editing.Touch(copy);
+        Save(copy);
+        return copy;
+    }
+
     /// Mena suborov, na ktore ukazuju vrstvy (relativne k LayersDir).
     public static IEnumerable<string> ReferencedFiles(Document d) =>
         d.Layers.Where(l => l.File != null).Select(l => l.File!);
@@ -76,6 +106,7 @@ public static class DocStore
         Document d;
         using (var r = new StreamReader(e.Open())) d = FromJson(r.ReadToEnd());
         d.Id = Editing.NewId();
+        d.Extra?.Remove(CloudIdKey);   // cudzi alebo zdielany balik: nahratie ide do noveho projektu, nie odosielatelovho
         var dir = LayersDir(d.Id);
         Directory.CreateDirectory(dir);
         // iba meno suboru - polozka s cestou (../) nezapise mimo priecinka vrstiev

@@ -60,24 +60,20 @@ public class PhotoCoreTests : IDisposable
         var la = DocStore.Load(a.Id)!;
         Assert.Equal(("popis", "more", "p-1"), (la.Description, la.Tags![0], la.Extra!["cloudProjectId"].GetString()));
 
-        // duplikat ako v hube
-        var copy = DocStore.FromJson(DocStore.ToJson(la));
-        copy.Id = Editing.NewId();
-        Directory.CreateDirectory(DocStore.LayersDir(copy.Id));
-        foreach (var f in DocStore.ReferencedFiles(la).Distinct())
-            File.Copy(DocStore.Resolve(la, f), DocStore.Resolve(copy, f), true);
-        DocStore.Save(copy);
+        // duplikat v hube: vlastne subory vrstiev, bez cloud id originalu
+        var copy = DocStore.Duplicate(la);
+        Assert.Equal(("A (kopia)", false), (copy.Name, DocStore.Load(copy.Id)!.Extra?.ContainsKey("cloudProjectId") == true));
         Assert.Single(DocStore.ReferencedFiles(copy));
         Assert.True(File.Exists(DocStore.Resolve(copy, DocStore.ReferencedFiles(copy).First())));
 
-        // balik: novy dokument s vrstvou a Extra
+        // balik: novy dokument s vrstvou, bez cloud id odosielatela
         var pkg = Path.Combine(_dir, "a.photocore");
         DocStore.ExportPackage(la, pkg);
         DocStore.Delete(la.Id);
         Assert.Null(DocStore.Load(la.Id));
         var im = DocStore.ImportPackage(pkg);
         Assert.NotEqual(la.Id, im.Id);
-        Assert.Equal("p-1", DocStore.Load(im.Id)!.Extra!["cloudProjectId"].GetString());
+        Assert.False(DocStore.Load(im.Id)!.Extra?.ContainsKey("cloudProjectId") == true);
         using var r = new Renderer();
         using var bmp = r.RenderBitmap(im, null, null, true);        // modra vrstva zvacsena na vysku 40
         Assert.Equal((SKColors.Blue, (byte)0), (Px(bmp, 25, 20), Px(bmp, 2, 20).Alpha));
