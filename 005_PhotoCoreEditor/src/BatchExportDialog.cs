@@ -95,42 +95,10 @@ public sealed class BatchExportDialog : Window
         var progress = new Progress<string>(s => _status.Text = s);
         try
         {
-            int n = await Task.Run(() => Run(docs, widths, a, dlg.FolderName, progress));
+            int n = await Task.Run(() => BatchExport.Run(docs, widths, a.Adjust, a.Watermark, dlg.FolderName, progress));
             _status.Text = $"Hotovo: {n} PNG v {dlg.FolderName}";
         }
         catch (Exception ex) { _status.Text = "Davka zlyhala: " + ex.Message; }
         finally { IsEnabled = true; }
-    }
-
-    /// <summary>Kazdy dokument v kazdej sirke (vyska v pomere), s upravami a vodoznakom; subor nazov-SxV.png.</summary>
-    private static int Run(List<Document> docs, List<int> widths, BatchAction a, string dir, IProgress<string> progress)
-    {
-        var m = ColorMatrix.For(new Clip { Color = a.Adjust });
-        using var filter = m == null ? null : SKColorFilter.CreateColorMatrix(ColorMatrix.ToSkia(m));
-        using var r = new Renderer();
-        int n = 0;
-        foreach (var d in docs)
-            foreach (var w in widths)
-            {
-                int h = Math.Max(1, (int)Math.Round(w * (double)d.Height / d.Width));
-                using var src = r.RenderBitmap(d, w, h, d.Background == "transparent");
-                using var dst = new SKBitmap(src.Info);
-                using (var c = new SKCanvas(dst))
-                {
-                    c.Clear(SKColors.Transparent);
-                    using (var paint = new SKPaint { ColorFilter = filter }) c.DrawBitmap(src, 0, 0, paint);
-                    if (a.Watermark.Length > 0)
-                    {
-                        using var shadow = SKImageFilter.CreateDropShadow(0, 2, 3, 3, new SKColor(0, 0, 0, 160));
-                        using var text = new SKPaint { Color = new SKColor(255, 255, 255, 190), IsAntialias = true,
-                            TextSize = Math.Max(12, h / 24f), TextAlign = SKTextAlign.Right, ImageFilter = shadow };
-                        c.DrawText(a.Watermark, w - text.TextSize * 0.6f, h - text.TextSize * 0.6f, text);
-                    }
-                }
-                var name = string.Concat(d.Name.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch));
-                Raster.SavePng(dst, Path.Combine(dir, $"{name}-{w}x{h}.png"));
-                progress.Report($"{++n} / {docs.Count * widths.Count}: {d.Name} {w} x {h}");
-            }
-        return n;
     }
 }

@@ -177,6 +177,19 @@ public class PhotoCoreTests : IDisposable
     }
 
     [Fact]
+    public void BatchExportGivesEachDocumentItsOwnFiles()
+    {
+        var docs = new List<Document> { Editing.CreateDocument("Bez nazvu", 20, 10, "#FF0000"), Editing.CreateDocument("Bez nazvu", 20, 10, "#0000FF") };
+        var dir = Directory.CreateDirectory(Path.Combine(_dir, "davka")).FullName;
+        Assert.Equal(4, BatchExport.Run(docs, [10, 4], new VelbeVel.Core.ColorAdjust { Brightness = -0.5 }, "", dir));
+        Assert.Equal(4, Directory.GetFiles(dir).Length);
+        using var red = Raster.Decode(Path.Combine(dir, "Bez nazvu-10x5.png"))!;
+        using var blue = Raster.Decode(Path.Combine(dir, "Bez nazvu (2)-10x5.png"))!;
+        Assert.InRange(Px(red, 5, 2).Red, 1, 250);                  // stmavene
+        Assert.Equal((0, 0), (Px(red, 5, 2).Blue, Px(blue, 5, 2).Red));
+    }
+
+    [Fact]
     public void PenPathsBecomeShapeLayers()
     {
         var d = Editing.CreateDocument("Pero", 200, 200, "#000000");
