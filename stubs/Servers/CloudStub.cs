@@ -14,7 +14,7 @@ sealed class CloudStub
     const int ChunkBytes = 1 << 20, KeepVersions = 3;
 
     public sealed class Account { public string Id = "", Email = "", Name = "", Pass = ""; public string? Code; public bool Verified; }
-    public sealed class Version { public string V = "", Created = "", File = ""; public long Size, DurationUs; }
+    public sealed class Version { public string V = "", Created = "", File = "", Name = ""; public string? Aspect; public long Size, DurationUs; }
     public sealed class Item
     {
         public string Id = "", ProjectId = "", Owner = "", Name = "", Updated = "", File = "";
@@ -177,7 +177,7 @@ sealed class CloudStub
                 if (v is null) return Err(404, "Verzia neexistuje.");
                 item.Versions.Remove(v);
                 Keep(item);
-                (item.Size, item.DurationUs, item.File, item.Updated) = (v.Size, v.DurationUs, v.File, Now());
+                (item.Name, item.Aspect, item.Size, item.DurationUs, item.File, item.Updated) = (v.Name, v.Aspect, v.Size, v.DurationUs, v.File, Now());
                 return Ok(new { ok = true, project = View(item, me) });
             }
             case "share":
@@ -199,7 +199,7 @@ sealed class CloudStub
     /// <summary>Sucasny subor polozky ide medzi verzie; drzia sa posledne 3.</summary>
     void Keep(Item it)
     {
-        it.Versions.Add(new Version { V = NewId()[..8], Size = it.Size, DurationUs = it.DurationUs, Created = it.Updated, File = it.File });
+        it.Versions.Add(new Version { V = NewId()[..8], Name = it.Name, Aspect = it.Aspect, Size = it.Size, DurationUs = it.DurationUs, Created = it.Updated, File = it.File });
         for (; it.Versions.Count > KeepVersions; it.Versions.RemoveAt(0)) File.Delete(FilePath(it.Versions[0].File));
     }
 

@@ -51,12 +51,14 @@ public class CloudTests
         await c.RestoreAsync(p.Id, v.V);
         await c.DownloadFileAsync(p.Id, null, dl);
         Assert.Equal(first, File.ReadAllBytes(dl));
+        await c.RefreshAsync();
+        Assert.Equal(("Film", (long)first.Length), (c.Mine[0].Name, c.Mine[0].Size));   // verzia drzi svoje meno
 
         // odkaz: stiahne ho aj neprihlaseny, po zruseni uz nie
         var token = Cloud.ShareTokenFrom((await c.ShareAsync(p.Id)).Link!)!;
         await new Cloud().DownloadFileAsync(null, token, dl);
         Assert.Equal(first, File.ReadAllBytes(dl));
-        Assert.Equal("Film 2", (await Cloud.ShareInfoAsync(token)).GetProperty("name").GetString());
+        Assert.Equal("Film", (await Cloud.ShareInfoAsync(token)).GetProperty("name").GetString());
         Assert.Null((await c.UnshareAsync(p.Id)).Link);
         await Assert.ThrowsAsync<CloudException>(() => new Cloud().DownloadFileAsync(null, token, dl));
 
