@@ -6,6 +6,7 @@ using VelbeVel.Media;
 
 if (args.Length < 2) { Console.Error.WriteLine("Pouzitie: MakeVideo OUT.mp4 SUBOR..."); return 1; }
 if (!FFmpeg.Available) { Console.Error.WriteLine("ffmpeg sa nenasiel - nastav VELBEVEL_FFMPEG."); return 1; }
+if (args[1..].FirstOrDefault(f => !File.Exists(f)) is { } missing) { Console.Error.WriteLine("Subor neexistuje: " + missing); return 1; }
 var p = new Project { Name = "MakeVideo", Aspect = "16:9", Canvas = new Canvas { Width = 1280, Height = 720, Fps = 30 } };
 long t = 0;
 foreach (var f in args[1..])

@@ -28,6 +28,18 @@ public class ExportTests
     }
 
     [Fact]
+    public void MakeVideoNamesAMissingFileAndExits1()
+    {
+        var (outp, missing) = (Temp("make-missing.mp4"), Temp("chyba.mp4"));
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "MakeVideo.dll"), outp, Video, missing }) psi.ArgumentList.Add(a);
+        using var proc = System.Diagnostics.Process.Start(psi)!;
+        var err = proc.StandardError.ReadToEnd(); proc.WaitForExit();
+        Assert.Equal((1, "Subor neexistuje: " + missing), (proc.ExitCode, err.Trim()));
+        Assert.False(File.Exists(outp));
+    }
+
+    [Fact]
     public async Task RenderPngAndExportMp4AndAudioOnly()
     {
         var p = await Full();
