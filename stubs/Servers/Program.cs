@@ -1,4 +1,4 @@
-// Zastupne servery samostatne (nahrada za cloud, licencny, log a aktualizacny server a zrkadlo modelov):
+// Zastupne servery samostatne (nahrada za cloud, licencny, log a aktualizacny server, zrkadlo modelov a OpenAI API):
 //   dotnet run --project stubs/Servers -- --port 5080 --root /tmp/velbevel-stubs
 // Pocuva iba na 127.0.0.1; vypise nastavenia (premenne prostredia), ktore na neho nasmeruju klientov.
 string Arg(string name, string def) { var i = Array.IndexOf(args, name); return i >= 0 && i + 1 < args.Length ? args[i + 1] : def; }
@@ -11,5 +11,6 @@ Console.WriteLine($"""
     VELBEVEL_LICENSE_ENDPOINT={url}api/licenses.php
     VELBEVEL_UPDATE_URL={url}downloads/velbevel/version-cs.json
     VELBEVEL_MODEL_MIRROR={url}models/
+    VELBEVEL_OPENAI_API={url}v1/chat/completions
     """);
 await app.RunAsync();

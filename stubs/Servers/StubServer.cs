@@ -4,6 +4,7 @@
 //   api/velbevel-log.php     log server (Log.cs) - davky logov do <root>/log/entries.jsonl, tikety do <root>/log/tickets
 //   downloads/velbevel/      aktualizacie (Update.cs) - version-cs.json k instalatoru, ktory sam podava
 //   models/<subor>           zrkadlo modelov (ModelCatalog.EnsureAsync) - subory z <root>/models
+//   v1/chat/completions      OpenAI chat completions (OpenAi.cs) - OpenAiStub.cs: popis a znacky z velkosti a farieb PNG
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -73,6 +74,7 @@ public static class StubServer
         app.MapGet("downloads/velbevel/{file}", (string file) => Serve(Path.Combine(dl, Path.GetFileName(file))));
         var models = Directory.CreateDirectory(Path.Combine(root, "models")).FullName;
         app.MapGet("models/{file}", (string file) => Serve(Path.Combine(models, Path.GetFileName(file))));
+        app.MapPost("v1/chat/completions", OpenAiStub.Handle);
         return app;
     }
 

@@ -13,6 +13,7 @@ static class Stand
         Environment.SetEnvironmentVariable("VELBEVEL_LOG_ENDPOINT", url + "api/velbevel-log.php");
         Environment.SetEnvironmentVariable("VELBEVEL_LICENSE_ENDPOINT", url + "api/licenses.php");
         Environment.SetEnvironmentVariable("VELBEVEL_UPDATE_URL", url + "downloads/velbevel/version-cs.json");
+        Environment.SetEnvironmentVariable("VELBEVEL_OPENAI_API", url + "v1/chat/completions");
         return url;
     });
 
