@@ -1,4 +1,5 @@
 using SkiaSharp;
+using VelbeVel.Media;
 
 namespace PhotoCore.Core;
 
@@ -113,6 +114,17 @@ public sealed class Session : IDisposable
     {
         var file = SaveLayerFile(Doc, bmp);
         Edit(label, d => d.Find(layerId)!.File = file);
+    }
+
+    /// Odstrani pozadie bitmapovej vrstvy (U2-Net, chybajuci model stiahne ModelCatalog): vysledok ako novy subor vrstvy
+    /// v jednom kroku (undo vrati povodny). Bez orezania, takze vrstva ostava na svojom mieste. false ked to nie je bitmapa.
+    public async Task<bool> RemoveBackgroundAsync(string layerId, IProgress<(double pct, string what)>? progress = null, CancellationToken ct = default)
+    {
+        if (Doc.Find(layerId) is not { Kind: "bitmap", File: { } src }) return false;
+        var file = Editing.NewId() + ".png";
+        await BackgroundRemover.RemoveAsync(DocStore.Resolve(Doc, src), DocStore.Resolve(Doc, file), progress, ct, cropToContent: false);
+        Edit("Odstranit pozadie", d => d.Find(layerId)!.File = file);
+        return true;
     }
 
     private static string SaveLayerFile(Document d, SKBitmap bmp)

@@ -1,5 +1,7 @@
 using System.Reflection;
 using System.Text;
+using PhotoCore.Core;
+using PhotoEditing = PhotoCore.Core.Editing;
 using VelbeVel.Core;
 using VelbeVel.Media;
 using static VelbeVel.Tests.Media.TestMedia;
@@ -7,6 +9,8 @@ using static VelbeVel.Tests.Media.TestMedia;
 namespace VelbeVel.Tests.Media;
 
 // Modely zo zastupneho zrkadla (VelbeVel.Stubs na 127.0.0.1): skutocny model sa na chvilu odlozi a potom vrati.
+// Spolu s PhotoCoreTests (zdielany staticky DocStore.Root).
+[Collection("photocore")]
 public class ModelTests
 {
     static readonly Lazy<Task<string>> Mirror = new(async () =>
@@ -63,6 +67,22 @@ public class ModelTests
         ModelCatalog.Import(ModelCatalog.U2Net, copy);
         Assert.True(ModelCatalog.Ready(ModelCatalog.U2Net));
         File.Delete(copy);
+    });
+
+    [Fact]
+    public Task SessionRemovesLayerBackgroundAndUndoBringsTheOriginalBack() => WithMirror(ModelCatalog.U2Net, async () =>
+    {
+        DocStore.Root = Temp("photocore");
+        using var s = new Session(PhotoEditing.CreateDocument("d", 320, 180, "#FFFFFF"));
+        var l = s.ImportImage(Image, false)!;
+        var old = l.File;
+        Assert.True(await s.RemoveBackgroundAsync(l.Id));
+        var now = s.Doc.Find(l.Id)!;
+        using var b = Raster.Decode(DocStore.Resolve(s.Doc, now.File!))!;
+        Assert.Equal((160, 90, 160.0, 90.0), (b.Width, b.Height, now.Width, now.Height));      // bez orezania, miesto ostava
+        Assert.Equal((0, 255), (b.GetPixel(10, 10).Alpha, b.GetPixel(80, 45).Alpha));          // zeleny okraj je pozadie
+        Assert.True(s.Undo());
+        Assert.Equal(old, s.Doc.Find(l.Id)!.File);
     });
 
     [Fact]
