@@ -6,6 +6,7 @@ using SkiaSharp;
 namespace VelbeVel.Tests.PhotoCore;
 
 // PhotoCore.Core ako ho volaju HubWindow a CloudWindow: dokumenty, ulozisko, balik, render, relacia, PSD, pero.
+[Collection("DocStore")]
 public class PhotoCoreTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("photocore-").FullName;
