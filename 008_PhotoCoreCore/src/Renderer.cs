@@ -7,6 +7,7 @@ namespace PhotoCore.Core;
 public sealed class Renderer : IDisposable
 {
     private readonly Dictionary<string, (DateTime At, SKBitmap? Bmp)> _bitmaps = [];
+    private readonly HashSet<string> _used = [];
 
     /// Bitmapa (Bgra8888, volajuci ju uvolni) v pozadovanej velkosti; chybajuci rozmer drzi pomer stran.
     /// transparent = bez pozadia; pozadie "transparent" sa inak kresli bielou.
@@ -20,8 +21,15 @@ public sealed class Renderer : IDisposable
         c.Clear(transparent ? SKColors.Transparent
             : d.Background == "transparent" ? SKColors.White : MediaAssets.Color(d.Background, SKColors.White));
         c.Scale((float)(w / dw), (float)(h / dh));
+        _used.Clear();
         foreach (var l in d.Layers)
             if (l.Visible && l.Opacity > 0) Draw(c, d, l);
+        // cache drzi iba bitmapy tohto vykreslenia (editor pise kazdu pixelovu upravu do noveho suboru)
+        foreach (var p in _bitmaps.Keys.Where(p => !_used.Contains(p)).ToList())
+        {
+            _bitmaps[p].Bmp?.Dispose();
+            _bitmaps.Remove(p);
+        }
         return bmp;
     }
 
@@ -154,6 +162,7 @@ public sealed class Renderer : IDisposable
     /// Bitmapa vrstvy z cache; zmeneny subor (cas zapisu) sa nacita znova.
     private SKBitmap? Bitmap(string path)
     {
+        _used.Add(path);
         var at = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
         if (_bitmaps.TryGetValue(path, out var e) && e.At == at) return e.Bmp;
         e.Bmp?.Dispose();
