@@ -4,7 +4,7 @@ using SkiaSharp;
 namespace VelbeVel.Tests.PhotoCore;
 
 // Nastroje editora cez PhotoCore.Core, ako ich vola EditorWindow: stetec, prechod, palicka, klon, pero, undo pixelov.
-[Collection("DocStore")]   // DocStore.Root je staticky - nie subezne s PhotoCoreTests
+[Collection("photocore")]   // DocStore.Root je staticky - nie subezne s PhotoCoreTests
 public class EditorToolsTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("photocore-tools-").FullName;

@@ -6,7 +6,7 @@ using SkiaSharp;
 namespace VelbeVel.Tests.PhotoCore;
 
 // PhotoCore.Core ako ho volaju HubWindow a CloudWindow: dokumenty, ulozisko, balik, render, relacia, PSD, pero.
-[Collection("DocStore")]
+[Collection("photocore")]
 public class PhotoCoreTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("photocore-").FullName;
