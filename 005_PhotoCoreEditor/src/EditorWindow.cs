@@ -8,6 +8,7 @@ using System.Windows.Shapes;
 using PhotoCore.Core;
 using SkiaSharp;
 using VelbeVel.Media;
+using VelbeVel.Services;
 
 namespace PhotoCore.Editor;
 
@@ -491,6 +492,13 @@ public sealed class EditorWindow : Window
             buttons.Children.Add(Btn("Nadol", () => Shift(-1)));
             buttons.Children.Add(Btn("Zmazat", () => Change("Zmazat vrstvu", x => x.Layers.RemoveAll(y => y.Id == s.Id))));
             Add(buttons);
+            if (s.Kind == "bitmap")
+                Add(Btn("Odstranit pozadie", () => Busy("Odstranujem pozadie...", async () =>
+                {
+                    // U2-Net (chybajuci model stiahne ModelCatalog); vysledok je novy subor vrstvy, Ctrl+Z vrati povodny
+                    await _s.RemoveBackgroundAsync(s.Id, new Progress<(double pct, string what)>(x => _status.Text = $"{x.what} ({x.pct:P0})"));
+                    return "Pozadie odstranene (Ctrl+Z vrati povodnu vrstvu).";
+                })));
             Add(Ui.Header("Vrstva"));
             Add(Ui.Field("Nazov", Box(s.Name, v => Set("Premenovat", x => x.Name = v))));
             Add(Ui.Field("Priehladnost (0-1)", Num(s.Opacity, v => Set("Priehladnost", x => x.Opacity = Math.Clamp(v, 0, 1)))));
@@ -517,5 +525,28 @@ public sealed class EditorWindow : Window
         Add(Ui.Field("Popis", Box(d.Description ?? "", v => Change("Popis", x => x.Description = v.Length == 0 ? null : v), true)));
         Add(Ui.Field("Znacky (ciarkou)", Box(string.Join(", ", d.Tags ?? []), v => Change("Znacky", x =>
             x.Tags = v.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList() is { Count: > 0 } ts ? ts : null))));
+        Add(Btn("AI popis a znacky", () => Busy("Posielam nahlad do OpenAI...", async () =>
+        {
+            // vlastny kluc z Nastaveni; bez neho klient nic nevola a sprava povie, kde ho zadat
+            byte[] png;
+            using (var bmp = _r.RenderBitmap(_s.Doc, Math.Min(_s.Doc.Width, 512)))
+            using (var data = bmp.Encode(SKEncodedImageFormat.Png, 100)) png = data.ToArray();
+            var (desc, tags) = await OpenAi.DescribeAsync(Settings.Load().OpenAiKey, png);
+            _s.Edit("AI popis a znacky", x => { x.Description = desc; x.Tags = tags; });
+            return "Popis a znacky doplnene.";
+        })));
+    }
+
+    /// Dlha praca (AI): okno pocka, vysledok alebo chyba (odmietnuty kluc, bez siete) ide do stavoveho riadku.
+    private async void Busy(string what, Func<Task<string>> work)
+    {
+        IsEnabled = false;
+        _status.Text = what;
+        string msg;
+        try { msg = await work(); }
+        catch (Exception ex) { msg = ex.Message; }
+        finally { IsEnabled = true; }
+        Refresh();
+        _status.Text = msg;
     }
 }
