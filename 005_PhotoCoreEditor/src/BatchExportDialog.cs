@@ -1,8 +1,6 @@
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using PhotoCore.Core;
-using SkiaSharp;
 using VelbeVel.Core;
 
 namespace PhotoCore.Editor;

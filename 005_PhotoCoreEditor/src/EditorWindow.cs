@@ -81,7 +81,7 @@ public sealed class EditorWindow : Window
         _over.MouseMove += (_, e) => Move(e);
         _over.MouseLeftButtonUp += (_, e) => Up(e);
         KeyDown += (_, e) => OnKey(e);
-        Closing += (_, _) => _s.SaveQuiet();
+        Closing += (_, _) => { CommitFocused(); _s.SaveQuiet(); };
         Closed += (_, _) => _r.Dispose();
         BuildBar();
         Refresh();
@@ -93,7 +93,7 @@ public sealed class EditorWindow : Window
     private void OnKey(KeyEventArgs e)
     {
         bool ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
-        if (e.Key == Key.S && ctrl) _status.Text = _s.SaveQuiet() ? "Ulozene: " + _s.Doc.Name : "Ulozenie zlyhalo.";
+        if (e.Key == Key.S && ctrl) { CommitFocused(); _status.Text = _s.SaveQuiet() ? "Ulozene: " + _s.Doc.Name : "Ulozenie zlyhalo."; }
         else if (e.Key == Key.F1) MessageBox.Show(this, Help, "PhotoCore - pomoc");
         else if (Keyboard.FocusedElement is TextBox) return;
         else if (e.Key == Key.Z && ctrl) { _s.Undo(); Refresh(); }
@@ -385,10 +385,17 @@ public sealed class EditorWindow : Window
     private static TextBox Box(string value, Action<string> set, bool multi = false)
     {
         var b = new TextBox { Text = value, AcceptsReturn = multi, TextWrapping = multi ? TextWrapping.Wrap : TextWrapping.NoWrap, MinWidth = 56 };
-        void Commit() { if (b.Text != value) set(value = b.Text.Trim()); }
+        void Commit() { if (b.Text != value) set((value = b.Text).Trim()); }
+        b.Tag = (Action)Commit;
         b.LostFocus += (_, _) => Commit();
         b.KeyDown += (_, e) => { if (e.Key == Key.Enter && !multi) Commit(); };
         return b;
+    }
+
+    /// Pole, ktore ma fokus, zapise svoju hodnotu pred ulozenim (Ctrl+S, zatvorenie okna).
+    private void CommitFocused()
+    {
+        if (FocusManager.GetFocusedElement(this) is TextBox { Tag: Action commit }) commit();
     }
 
     private static TextBox Num(double v, Action<double> set) => Box(v.ToString("0.###", CultureInfo.InvariantCulture),

@@ -119,7 +119,7 @@ public sealed class Renderer : IDisposable
     internal static (double W, double H) MeasureText(TextInfo t)
     {
         using var p = TextPaint(t);
-        var lines = t.Value.Split('\n');
+        var lines = t.Value.Split(["\r\n", "\n"], StringSplitOptions.None);
         return (lines.Max(s => p.MeasureText(s)), lines.Length * t.Size * 1.2);
     }
 
@@ -127,7 +127,7 @@ public sealed class Renderer : IDisposable
     private static void DrawText(SKCanvas c, TextInfo t)
     {
         using var fill = TextPaint(t);
-        var lines = t.Value.Split('\n');
+        var lines = t.Value.Split(["\r\n", "\n"], StringSplitOptions.None);
         float lh = (float)t.Size * 1.2f, top = -lh * lines.Length / 2;
         var m = fill.FontMetrics;
         float baseOff = (lh - (m.Descent - m.Ascent)) / 2 - m.Ascent;

@@ -105,6 +105,39 @@ public class EditorToolsTests : IDisposable
     }
 
     [Fact]
+    public void DraggingANodeOfAScaledPathKeepsTheOutlineWidth()
+    {
+        var d = Editing.CreateDocument("Pero", 200, 200, "#000000");
+        var path = PenPaths.Create("Stvorec");
+        path.Nodes.AddRange([PathNode.Corner(40, 40), PathNode.Corner(100, 40), PathNode.Corner(100, 100), PathNode.Corner(40, 100)]);
+        path.Closed = true;
+        var l = PenPaths.ToShapeLayer(path, "#FF0000", "#FFFFFF", 8);
+        (l.ScaleX, l.ScaleY) = (1.5, 1.5);                            // horna hrana y 25, obrys 12 px: y 19..31
+        d.Layers.Add(l);
+        using var r = new Renderer();
+        SKColor At() { using var b = r.RenderBitmap(d); return b.GetPixel(70, 20); }
+        Assert.Equal(SKColors.White, At());
+        PenPaths.MoveNode(d, l, 2, 150, 150);                        // horna hrana sa nehybe
+        Assert.Equal(SKColors.White, At());
+    }
+
+    [Fact]
+    public void TextWithWindowsLineBreaksMeasuresAndRendersAsWithNewlines()
+    {
+        SKBitmap Render(string text, out Layer l)
+        {
+            var d = Editing.CreateDocument("T", 200, 120, "#000000");
+            l = Editing.AddTextLayer(d, text, 40);
+            using var r = new Renderer();
+            return r.RenderBitmap(d);
+        }
+        using var crlf = Render("Ab\r\nAb", out var a);             // TextBox s AcceptsReturn vklada \r\n
+        using var lf = Render("Ab\nAb", out var b);
+        Assert.Equal((b.Width, b.Height), (a.Width, a.Height));
+        Assert.Equal(lf.Bytes, crlf.Bytes);
+    }
+
+    [Fact]
     public void PixelEditIsUndoneAndRedoneThroughTheSession()
     {
         var s = new Session(Editing.CreateDocument("U", 40, 40, "transparent"));

@@ -23,6 +23,7 @@ static class Stand
     public static string Code(string email) => File.ReadAllText(Path.Combine(Root, "cloud", "mail", email + ".txt"));
 }
 
-/// <summary>Testy klientov idu po jednom: zdielaju staticky Log a stav v ProjectStore.Root.</summary>
-[CollectionDefinition("services")]
+/// <summary>Testy klientov idu po jednom a bez inych testov: zdielaju staticky Log a stav v ProjectStore.Root
+/// (test logu na chvilu presmeruje XDG_DATA_HOME celeho procesu).</summary>
+[CollectionDefinition("services", DisableParallelization = true)]
 public class ServicesCollection;
