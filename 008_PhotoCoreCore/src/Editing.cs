@@ -83,9 +83,8 @@ public static class PenPaths
         double dx = x - n.X, dy = y - n.Y;
         (n.X, n.Y, n.InX, n.InY, n.OutX, n.OutY) = (x, y, n.InX + dx, n.InY + dy, n.OutX + dx, n.OutY + dy);
         var s = l.Shape!;
-        // mierka sa vpeci do uzlov, obrys si necha hrubku, akou bol kresleny
-        var nl = ToShapeLayer(p, s.Fill, s.Stroke, s.StrokeWidth * Math.Sqrt(Math.Abs(l.ScaleX * l.ScaleY)));
-        s.StrokeWidth = nl.Shape!.StrokeWidth;
+        s.StrokeWidth *= Math.Sqrt(Math.Abs(l.ScaleX * l.ScaleY));   // mierka sa vpeci do uzlov, obrys si necha hrubku, akou bol kresleny
+        var nl = ToShapeLayer(p, s.Fill, s.Stroke, s.StrokeWidth);
         (l.X, l.Y, l.Width, l.Height, l.ScaleX, l.ScaleY, l.RotationDeg, s.Path) = (nl.X, nl.Y, nl.Width, nl.Height, 1, 1, 0, nl.Shape!.Path);
         d.Paths.RemoveAll(q => q.Id == p.Id);
         d.Paths.Add(p);

@@ -115,11 +115,14 @@ public sealed class Renderer : IDisposable
         Color = MediaAssets.Color(t.Color, SKColors.White)
     };
 
+    /// Riadky textu; TextBox s AcceptsReturn vklada "\r\n".
+    private static string[] Lines(TextInfo t) => t.Value.Split(["\r\n", "\n"], StringSplitOptions.None);
+
     /// Sirka najdlhsieho riadku a vyska vsetkych riadkov (riadkovanie 1,2).
     internal static (double W, double H) MeasureText(TextInfo t)
     {
         using var p = TextPaint(t);
-        var lines = t.Value.Split(["\r\n", "\n"], StringSplitOptions.None);
+        var lines = Lines(t);
         return (lines.Max(s => p.MeasureText(s)), lines.Length * t.Size * 1.2);
     }
 
@@ -127,7 +130,7 @@ public sealed class Renderer : IDisposable
     private static void DrawText(SKCanvas c, TextInfo t)
     {
         using var fill = TextPaint(t);
-        var lines = t.Value.Split(["\r\n", "\n"], StringSplitOptions.None);
+        var lines = Lines(t);
         float lh = (float)t.Size * 1.2f, top = -lh * lines.Length / 2;
         var m = fill.FontMetrics;
         float baseOff = (lh - (m.Descent - m.Ascent)) / 2 - m.Ascent;
