@@ -128,14 +128,16 @@ public static class Captions
                 { chunky.Add(string.Join(' ', akt)); akt.Clear(); }
             }
             if (akt.Count > 0) chunky.Add(string.Join(' ', akt));
-            int celkovo = chunky.Sum(x => x.Length);
+            int celkovo = chunky.Sum(x => x.Length), ostava = chunky.Count;
             long c = start;
             foreach (var ch in chunky)
             {
-                // Time is shared in proportion to characters. For example, 6 s split into chunks
-                // of 30 and 15 characters gives 4 s and 2 s. The 0.4 s minimum can push later
-                // chunks past end, and those are clamped to end.
-                long t = Math.Max(400_000, (long)((end - start) * (double)ch.Length / Math.Max(1, celkovo)));
+                // The time left is shared in proportion to the characters left. For example, 6 s
+                // split into chunks of 30 and 15 characters gives 4 s and 2 s. The 0.4 s minimum
+                // shrinks to an equal share of the time left, so later chunks still start before
+                // end; the last one is clamped to end.
+                long t = Math.Max(Math.Min(400_000, (end - c) / ostava--), (long)((end - c) * (double)ch.Length / Math.Max(1, celkovo)));
+                celkovo -= ch.Length;
                 vysledok.Add(new CaptionSegment(c, Math.Min(end, c + t), ch));
                 c += t;
             }

@@ -116,6 +116,10 @@ public sealed class Compositor
     private void RenderCore(SKCanvas c, Project p, long tUs)
     {
         Hits.Clear();
+        // LUT and key results of clips no longer in the project are released.
+        var ids = p.Tracks.SelectMany(t => t.Clips).Select(x => x.Id).ToHashSet();
+        foreach (var cache in new[] { _looked, _keyed })
+            foreach (var id in cache.Keys.Where(id => !ids.Contains(id)).ToList()) { cache[id].img.Dispose(); cache.Remove(id); }
         float W = p.Canvas.Width, H = p.Canvas.Height;
         // An fps of 0 or less is treated as 1, so the step never divides by zero. For example, 30
         // fps gives 33,333 µs.
@@ -306,7 +310,7 @@ public sealed class Compositor
         if (alpha <= 0) return;
         c.Save();
         // A layer makes overlapping strokes fade together, instead of darkening where they cross.
-        if (alpha < 1f) c.SaveLayer(new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(255 * alpha)) });
+        if (alpha < 1f) { using var lp = new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(255 * alpha)) }; c.SaveLayer(lp); }
         // Background: an image covering the whole canvas, otherwise a plain colour fill.
         if (VelbeVel.Core.Drawing.IsImageBackground(d.Background))
         {
@@ -320,7 +324,7 @@ public sealed class Compositor
                 c.DrawBitmap(bg, new SKRect((W - bw) / 2, (H - bh) / 2, (W + bw) / 2, (H + bh) / 2), bgpaint);
             }
         }
-        else if (!string.IsNullOrEmpty(d.Background) && SKColor.TryParse(d.Background, out var bgColor)) c.DrawRect(0, 0, W, H, new SKPaint { Color = bgColor });
+        else if (!string.IsNullOrEmpty(d.Background) && SKColor.TryParse(d.Background, out var bgColor)) { using var bp = new SKPaint { Color = bgColor }; c.DrawRect(0, 0, W, H, bp); }
         if (frameIdx >= 0 && d.Frames != null)
         {
             using var paint = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeCap = SKStrokeCap.Round, StrokeJoin = SKStrokeJoin.Round };

@@ -269,7 +269,7 @@ public static class Exporter
                     readyEvent!.WaitOne(50);
                 }
                 stdin.Flush(); stdin.Close();
-            } catch (Exception ex) { writeError = ex; }
+            } catch (Exception ex) { writeError = ex; free.CompleteAdding(); } // renderers waiting for a buffer give up
         }) { IsBackground = true, Name = "export-writer" };
         writer.Start();
         try
@@ -296,7 +296,8 @@ public static class Exporter
                         c.Scale(scale);
                         comps[local].Render(c, p, tUs);
                         c.Flush();
-                        var fr = free.Take(ct);
+                        // No buffer comes back once the writer has failed; writeError ends the loop.
+                        if (!free.TryTake(out var fr, Timeout.Infinite, ct)) return;
                         // The bitmap is copied into a pooled buffer, so the worker can render its
                         // next frame while the writer is still sending this one.
                         System.Runtime.InteropServices.Marshal.Copy(bmps[local].GetPixels(), fr, 0, frameBytes);
@@ -332,6 +333,8 @@ public static class Exporter
         { try { proc.Kill(); } catch { } throw ex.InnerException!; }
         finally
         {
+            // A writer still waiting for frames that will never come ends here.
+            done = true; ready.Clear(); readyEvent.Set();
             for (int i = 0; i < workers; i++)
             {
                 canvases[i].Dispose();
@@ -351,6 +354,7 @@ public static class Exporter
         var psi = new ProcessStartInfo(FFmpeg.Path_, args)
         { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         using var proc = Process.Start(psi)!;
+        using var kill = ct.Register(() => { try { proc.Kill(); } catch { } });
         var err = proc.StandardError.ReadToEndAsync(ct);
         await proc.WaitForExitAsync(ct).ConfigureAwait(false);
         return (proc.ExitCode, await err.ConfigureAwait(false));

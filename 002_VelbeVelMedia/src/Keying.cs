@@ -67,7 +67,8 @@ half4 main(half4 c) {
     {
         if (bmp.Width < 8 || bmp.Height < 8) return null;
         // If Copy fails, the original is scanned as if it were BGRA.
-        if (bmp.ColorType != SKColorType.Bgra8888) bmp = bmp.Copy(SKColorType.Bgra8888) ?? bmp;
+        using var bgra = bmp.ColorType != SKColorType.Bgra8888 ? bmp.Copy(SKColorType.Bgra8888) : null;
+        bmp = bgra ?? bmp;
         int w = bmp.Width, h = bmp.Height;                       // SKColorType.Bgra8888: B na offsete 0 - [x,y,0]=B,[x,y,1]=G,[x,y,2]=R
         // The border band is 10% of each side, at least 2 px; the interior is skipped.
         int m = Math.Max(2, w / 10), bw = Math.Max(2, h / 10);   // len okrajovy pas

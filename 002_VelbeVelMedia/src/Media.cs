@@ -58,6 +58,7 @@ public static class FFmpeg
             StandardErrorEncoding = Encoding.UTF8,
         };
         using var proc = Process.Start(psi)!;
+        using var kill = ct.Register(() => { try { proc.Kill(); } catch { } });
         using var ms = new MemoryStream();
         // Stdout and stderr are drained concurrently before waiting for exit; waiting first could
         // stall ffmpeg once either pipe buffer fills.
@@ -120,9 +121,9 @@ public static class FFmpeg
         {
             // Only the first match counts, so with several streams the first rotate or
             // displaymatrix line in stderr wins.
-            rot = (int)Math.Round(Math.Abs(double.Parse(rm.Groups[1].Success ? rm.Groups[1].Value : rm.Groups[2].Value, CultureInfo.InvariantCulture))) % 360;
+            rot = ((int)Math.Round(double.Parse(rm.Groups[1].Success ? rm.Groups[1].Value : rm.Groups[2].Value, CultureInfo.InvariantCulture)) % 360 + 360) % 360;
             // A displaymatrix rotation is given in the opposite sense to the rotate tag, so it is
-            // flipped, e.g. -90 gives 90 and then 270; 0 stays 0.
+            // flipped, e.g. -90 gives 270 and then 90; 0 stays 0.
             if (rm.Groups[2].Success) rot = (360 - rot) % 360;   // displaymatrix sa uvadza opacne -> normalize
         }
         var hasAudio = err.Contains(": Audio:");
@@ -200,7 +201,7 @@ public static class FFmpeg
             var floats = new float[disk.Length / 4];
             // The cache file holds raw floats in machine byte order, four bytes each; any trailing
             // partial float is ignored by the division above.
-            Buffer.BlockCopy(disk, 0, floats, 0, disk.Length);
+            Buffer.BlockCopy(disk, 0, floats, 0, floats.Length * 4);
             // The in-memory cache is keyed by path only, so a cached result for one bucket count
             // is returned for any other count, and a changed file is not noticed until restart.
             WaveCache[path] = floats;
@@ -298,6 +299,7 @@ public sealed class VideoStream : IDisposable
         if (!connected || (_proc.HasExited && !_pipe.IsConnected))
         {
             try { _proc.Kill(); } catch { }
+            _proc.Dispose();
             _pipe.Dispose();
             throw new IOException("ffmpeg neotvoril vystup pre " + System.IO.Path.GetFileName(path));
         }

@@ -24,6 +24,8 @@ public static class MediaOps
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         if (workDir is not null) psi.WorkingDirectory = workDir;
         using var p = Process.Start(psi)!;
+        // A cancel that lands while a read or the exit wait is pending kills the child too.
+        using var kill = ct.Register(() => { try { p.Kill(); } catch { } });
         // Starts draining stderr at once so a chatty error stream cannot fill its pipe and stall
         // the process while stdout is being read.
         var errTask = p.StandardError.ReadToEndAsync();

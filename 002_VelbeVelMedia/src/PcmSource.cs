@@ -128,5 +128,6 @@ public sealed class PcmSource : IDisposable
         var a = Sample(i0); var b = Sample(i0+1);
         return (a.l+(b.l-a.l)*f, a.r+(b.r-a.r)*f);
     }
-    public void Dispose() { _view?.Dispose(); _mmf?.Dispose(); }
+    // A decode still running maps the file after this call, so the release waits for it.
+    public void Dispose() => _decode.ContinueWith(_ => { _view?.Dispose(); _mmf?.Dispose(); }, TaskContinuationOptions.ExecuteSynchronously);
 }

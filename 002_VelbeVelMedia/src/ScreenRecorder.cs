@@ -200,8 +200,8 @@ public sealed class ScreenRecorder : IDisposable
                 // The flag is set before StartAudio so that later progress lines cannot start
                 // audio a second time; audio therefore begins only after ffmpeg reports its first
                 // encoded frame.
-                _videoStarted = true;
                 _startedAt = DateTime.Now;
+                _videoStarted = true;
                 StartAudio();
             }
         };

@@ -389,8 +389,12 @@ public sealed class MainWindow : Window {
         } catch (Exception ex) {
             _status.Text = "Mikrofón nejde: " + ex.Message;
             // On failure _cap is reset, so the next click tries StartRecord again instead of
-            // stopping.
+            // stopping; the capture, the writer and its temp file are released.
+            _cap?.Dispose();
             _cap = null;
+            _capW?.Dispose();
+            _capW = null;
+            if (_capFile is not null) try { File.Delete(_capFile); } catch { }
         }
     }
 
@@ -410,8 +414,9 @@ public sealed class MainWindow : Window {
         _capW = null;
         _recBtn.Content = "Nahrať";
         // The recording is inserted only when asked and when the temp file exists. Otherwise the
-        // method returns after cleanup.
-        if (!insert || _capFile is null || !File.Exists(_capFile)) return;
+        // method returns after cleanup, deleting the temp file it does not insert.
+        if (_capFile is null || !File.Exists(_capFile)) return;
+        if (!insert) { try { File.Delete(_capFile); } catch { } return; }
         // The finally block deletes the temp file whether loading succeeds or fails.
         try {
             AudioBuffer rec = await AudioIO.LoadRecordingAsync(_capFile);

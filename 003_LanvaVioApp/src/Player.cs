@@ -40,8 +40,9 @@ public sealed class Player : IDisposable
         };
         _out = new WaveOutEvent { DesiredLatency = 120 };
         _out.Init(_src);
-        // Fires on every stop, including Stop() and the end of the range.
-        _out.PlaybackStopped += (_, _) => Stopped?.Invoke();
+        // Fires on every stop, including Stop() and the end of the range; the late stop of an
+        // output that a newer Play has already replaced is not passed on.
+        _out.PlaybackStopped += (s, _) => { if (s == _out || _out == null) Stopped?.Invoke(); };
         _out.Play();
     }
 

@@ -20,7 +20,7 @@ public sealed class History
     {
         _undo.Add(((float[])a.Data.Clone(), label));
         // Past Limit, the oldest snapshot is dropped, so at most Limit steps can be undone.
-        if (_undo.Count > Limit) _undo.RemoveAt(0);
+        while (_undo.Count > Limit) _undo.RemoveAt(0);
         // A new edit invalidates the redo branch.
         _redo.Clear();
     }

@@ -55,7 +55,8 @@ public static class Ops
     {
         var src = Convert(clip, a.Channels);
         int ch = a.Channels;
-        // `at` is not clamped here; a negative value indexes before the array start.
+        // A start before the buffer is clamped to its first frame, as in Insert.
+        at = Math.Max(0, at);
         int need = at * ch + src.Length;
         if (need > a.Data.Length)
         {

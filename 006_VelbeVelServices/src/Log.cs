@@ -53,9 +53,9 @@ public static class Log
     {
         if (_flushing || Queue.IsEmpty) return;
         _flushing = true;
+        var batch = new List<Dictionary<string, object?>>();
         try
         {
-            var batch = new List<Dictionary<string, object?>>();
             while (batch.Count < 200 && Queue.TryDequeue(out var e)) batch.Add(e);
             var body = Device.Info();
             body["session"] = Device.SessionId;
@@ -64,7 +64,7 @@ public static class Log
             if (!r.IsSuccessStatusCode)
                 foreach (var e in batch) Queue.Enqueue(e);
         }
-        catch { }
+        catch { foreach (var e in batch) Queue.Enqueue(e); } // bez siete: dávka sa pošle nabudúce
         finally { _flushing = false; }
     }
 

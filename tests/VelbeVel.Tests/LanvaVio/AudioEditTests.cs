@@ -48,6 +48,16 @@ public class AudioEditTests
     }
 
     [Fact]
+    public void MixInBeforeTheStartIsClampedAndPastTheEndGrows()
+    {
+        var a = Ramp(3);
+        Ops.MixIn(a, -2, new AudioBuffer(new[] { 0.005f, 0.005f }, 1, 1000));
+        Assert.Equal(new[] { 5, 6, 2 }, Frames(a));
+        Ops.MixIn(a, 2, new AudioBuffer(new[] { 0.001f, 0.001f }, 1, 1000));
+        Assert.Equal(new[] { 5, 6, 3, 1 }, Frames(a));
+    }
+
+    [Fact]
     public void NormalizeAndGainMoveThePeak()
     {
         var a = new AudioBuffer(new[] { 0.5f, -0.25f, 0.1f, 0f }, 1, 1000);

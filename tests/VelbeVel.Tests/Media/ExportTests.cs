@@ -68,6 +68,18 @@ public class ExportTests
     }
 
     [Fact]
+    public async Task FfmpegFailingWhileFramesArePipedEndsTheExport()
+    {
+        // ffmpeg skonci hned (nezname vystupne pripony), snimky este idu: export musi skoncit chybou, nie visiet
+        var p = NewProject();
+        var img = await Add(p, Image);
+        p.Track("video").Clips.Add(Clip(img, 0, 4 * S));
+        var run = Exporter.RunAsync(p, new ExportOptions(Temp("chyba.xyz")));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => run.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.StartsWith("ffmpeg prestal citat snimky", ex.Message);
+    }
+
+    [Fact]
     public void ScaleCanvasOnlyDownscalesToEvenSizes()
     {
         Assert.Equal((1920, 1080), Exporter.ScaleCanvas(3840, 2160, "1080p"));

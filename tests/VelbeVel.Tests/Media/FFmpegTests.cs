@@ -26,6 +26,15 @@ public class FFmpegTests
     }
 
     [Fact]
+    public async Task ProbeKeepsTheSignOfTheRotation()
+    {
+        // displaymatrix -90 (video z mobilu na vysku) = otocenie o 90, +90 = 270
+        foreach (var r in new[] { 90, 270 }) Ff($"-i \"{Video}\" -c copy -metadata:s:v:0 rotate={r} \"{Temp($"rot{r}.mp4")}\"");
+        var (plus, minus) = (await FFmpeg.ProbeAsync(Temp("rot90.mp4")), await FFmpeg.ProbeAsync(Temp("rot270.mp4")));
+        Assert.Equal((270, 90), (plus.RotationDeg, minus.RotationDeg));
+    }
+
+    [Fact]
     public async Task WaveformIsCachedInMemoryAndOnDisk()
     {
         var peaks = await FFmpeg.WaveformAsync(Tone, 50);

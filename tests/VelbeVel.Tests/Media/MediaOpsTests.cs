@@ -28,4 +28,17 @@ public class MediaOpsTests
         Assert.True(last > 0.5);
         await Assert.ThrowsAsync<InvalidOperationException>(() => MediaOps.GifAsync(Temp("chyba.mp4"), gif, 80, 5, 0, null, default));
     }
+
+    [Fact]
+    public async Task CancelKillsTheRunningFfmpeg()
+    {
+        // vstup je FIFO, do ktoreho nikto nepise: ffmpeg caka, kym ho zrusenie neukonci
+        var fifo = Temp($"fifo-{Guid.NewGuid():N}.mp4");
+        using (var mk = System.Diagnostics.Process.Start("mkfifo", fifo)) mk.WaitForExit();
+        using var cts = new CancellationTokenSource(700);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => MediaOps.GifAsync(fifo, Temp("fifo.gif"), 80, 5, S, null, cts.Token));
+        await Task.Delay(500);
+        Assert.DoesNotContain(Directory.GetDirectories("/proc"), d => { try { return File.ReadAllText(d + "/cmdline").Contains(fifo); } catch { return false; } });
+        File.Delete(fifo);
+    }
 }

@@ -103,7 +103,7 @@ public class ModelTests
         var split = (List<CaptionSegment>)typeof(Captions).GetMethod("Split", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [
             new List<CaptionSegment> { new(0, 100_000, "Ahoj"), new(1 * S, 7 * S, "Prva veta je tu. A druha je trocha dlhsia nez prva, aby sa rozdelila."), new(20 * S, 21 * S, "po konci") },
             10 * S])!;
-        Assert.Equal([(0L, 400_000L, "Ahoj"), (S, 2_411_764, "Prva veta je tu."), (2_411_764, 6_999_999, "A druha je trocha dlhsia nez prva, aby sa rozdelila.")],
+        Assert.Equal([(0L, 400_000L, "Ahoj"), (S, 2_411_764, "Prva veta je tu."), (2_411_764, 7_000_000, "A druha je trocha dlhsia nez prva, aby sa rozdelila.")],
             split.Select(s => (s.StartUs, s.EndUs, s.Text)));
         var clips = Captions.ToClips(split, 2 * S, karaoke: true);
         Assert.Equal([(0L, 400_000L), (S, S)], clips.Select(c => (c.StartUs, c.DurationUs)));
