@@ -245,19 +245,19 @@ public static class Beats
         double sp = c0.SpeedOr1;
         var clamped = ranges.Select(r => (Math.Max(inU, r.Item1), Math.Min(outU, r.Item2)))
             .Where(r => r.Item2 > r.Item1).OrderBy(r => r.Item1).ToList();
-        var units = new List<(long, long)>();
+        var gaps = new List<(long, long)>();
         long cur = inU;
         foreach (var r in clamped)
         {
-            // units are the source gaps between kept ranges, which are to be removed. Overlapping
+            // gaps are the source spans between kept ranges, which are to be removed. Overlapping
             // ranges merge through cur.
-            if (r.Item1 > cur) units.Add((cur, r.Item1));
+            if (r.Item1 > cur) gaps.Add((cur, r.Item1));
             cur = Math.Max(cur, r.Item2);
         }
-        if (cur < outU) units.Add((cur, outU));
-        var mid = units.Where(g => g.Item1 > inU && g.Item2 < outU).ToList();
-        var fromStart = units.Where(g => g.Item1 == inU).ToList();
-        var toEnd = units.Where(g => g.Item2 == outU && g.Item1 > inU).ToList();
+        if (cur < outU) gaps.Add((cur, outU));
+        var mid = gaps.Where(g => g.Item1 > inU && g.Item2 < outU).ToList();
+        var fromStart = gaps.Where(g => g.Item1 == inU).ToList();
+        var toEnd = gaps.Where(g => g.Item2 == outU && g.Item1 > inU).ToList();
         // The end is trimmed first, the middle cut next and the start last. Each step leaves the
         // timeline positions of earlier parts unchanged, so st and du stay valid.
         if (toEnd.Count > 0)
