@@ -36,10 +36,10 @@ public static class Levels
             if (h.SourceId is not { } sid || !p.Sources.TryGetValue(sid, out var s)) return;
             // Timeline time is converted to source time through the in point and speed.
             long sourceUs = h.In + (long)Math.Round((timeUs - h.StartUs) * h.SpeedOr1);
-            var wf = waveform(s) is not { } w ? null : WaveformPeakAt(w, s.DurationUs, sourceUs);
-            if (wf is null) return;
+            var peak = waveform(s) is not { } w ? null : WaveformPeakAt(w, s.DurationUs, sourceUs);
+            if (peak is null) return;
             // Volume above 1 is capped, so the result stays within the peak range.
-            double level = wf.Value * Math.Min(1, h.VolumeOr1);
+            double level = peak.Value * Math.Min(1, h.VolumeOr1);
             if (level > best) best = level;
         }
         // Only video clips on the "video" track and audio clips on the "audio" track are
