@@ -69,7 +69,7 @@ public sealed class LutTable
     }
 
     /// <summary>Identita (bez zmeny) vo velkosti n.</summary>
-    public static LutTable Identity(int n = 33)
+    public static LutTable Identity(int n = Lut.N)
     {
         var rgb = new byte[n * n * n * 3];
         // z is green and y is blue, so the channel writes below follow the (green, blue, red)
