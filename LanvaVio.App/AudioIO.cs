@@ -29,7 +29,7 @@ public static class AudioIO
     /// <summary>
     /// Every FFmpeg call fails here with a readable message when no executable was found.
     /// </summary>
-    private static string Ff => VelbeVel.Media.FFmpeg.Path_
+    private static string Ff => VelbeVel.Media.FFmpeg.Path
         ?? throw new InvalidOperationException("ffmpeg.exe sa nenasiel.");
 
     /// <summary>Decode any input into a stereo float32 AudioBuffer (48 kHz).</summary>

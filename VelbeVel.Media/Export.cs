@@ -66,7 +66,7 @@ public static class Exporter
         {
             // Encodes one black 64x64 frame to a null output, so a zero exit code means h264_nvenc
             // really started on this machine and is not only compiled in.
-            var psi = new ProcessStartInfo(FFmpeg.Path_, "-hide_banner -v error -f lavfi -i color=c=black:s=64x64:r=1 -frames:v 1 -c:v h264_nvenc -f null -")
+            var psi = new ProcessStartInfo(FFmpeg.Path, "-hide_banner -v error -f lavfi -i color=c=black:s=64x64:r=1 -frames:v 1 -c:v h264_nvenc -f null -")
             { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
             using var p = Process.Start(psi)!;
             // stderr is read to the end before waiting, so the child cannot block on a full pipe.
@@ -84,7 +84,7 @@ public static class Exporter
         Project project, ExportOptions o,
         IProgress<double>? progress = null, CancellationToken ct = default)
     {
-        if (FFmpeg.Path_ == null) throw new InvalidOperationException("ffmpeg.exe sa nenasiel - export bez neho nejde.");
+        if (FFmpeg.Path == null) throw new InvalidOperationException("ffmpeg.exe sa nenasiel - export bez neho nejde.");
         var sw = System.Diagnostics.Stopwatch.StartNew();
         // Frames and audio are made from the snapshot, so edits made during the export do not
         // change its output.
@@ -202,7 +202,7 @@ public static class Exporter
         Project p, string args, int W, int H, int fps, long startUs, long durUs,
         IProgress<double>? progress, CancellationToken ct)
     {
-        var psi = new ProcessStartInfo(FFmpeg.Path_, args)
+        var psi = new ProcessStartInfo(FFmpeg.Path, args)
         { RedirectStandardInput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         using var proc = Process.Start(psi)!;
         // stderr is drained while frames are written, so a full stderr pipe cannot stall ffmpeg
@@ -351,7 +351,7 @@ public static class Exporter
 
     private static async Task<(int code, string err)> RunFfmpeg(string args, CancellationToken ct)
     {
-        var psi = new ProcessStartInfo(FFmpeg.Path_, args)
+        var psi = new ProcessStartInfo(FFmpeg.Path, args)
         { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         using var proc = Process.Start(psi)!;
         using var kill = ct.Register(() => { try { proc.Kill(); } catch { } });

@@ -21,7 +21,7 @@ public static class FFmpeg
     private static readonly string[] AudioExts = [".mp3", ".m4a", ".aac", ".wav", ".ogg", ".flac", ".opus", ".wma"];
     private static readonly Dictionary<string, float[]> WaveCache = new();
 
-    public static string? Path_ { get; private set; } = Find();
+    public static string? Path { get; private set; } = Find();
 
     public static string? Find()
     {
@@ -42,14 +42,14 @@ public static class FFmpeg
         return null;
     }
 
-    public static bool Available => Path_ != null;
+    public static bool Available => Path != null;
 
     // ---------------------------------------------------------------- run / meta
 
     private static async Task<(int Code, string Err, byte[] Out)> RunAsync(string args, CancellationToken ct = default)
     {
-        if (Path_ == null) throw new InvalidOperationException("ffmpeg.exe sa nenasiel");
-        var psi = new ProcessStartInfo(Path_, args)
+        if (Path == null) throw new InvalidOperationException("ffmpeg.exe sa nenasiel");
+        var psi = new ProcessStartInfo(Path, args)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
@@ -262,7 +262,7 @@ public sealed class VideoStream : IDisposable
 
     public VideoStream(string path, long startUs, double fps, int width, int height)
     {
-        if (FFmpeg.Path_ == null) throw new InvalidOperationException("ffmpeg.exe sa nenasiel");
+        if (FFmpeg.Path == null) throw new InvalidOperationException("ffmpeg.exe sa nenasiel");
         Path = path;
         StartUs = Math.Max(0, startUs);
         Fps = fps;
@@ -282,7 +282,7 @@ public sealed class VideoStream : IDisposable
             : "unix:" + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CoreFxPipe_" + pipeName); // .NET na Unixe: socket
         var args = $"-hide_banner -v error -nostdin -ss {ss} -i \"{path}\" -an -sn " +
                    $"-vf \"fps={fpsArg},scale={Width}:{Height}\" -f rawvideo -pix_fmt bgra -y \"{pipePath}\"";
-        var psi = new ProcessStartInfo(FFmpeg.Path_, args)
+        var psi = new ProcessStartInfo(FFmpeg.Path, args)
         {
             RedirectStandardOutput = false,
             RedirectStandardError = true,

@@ -18,8 +18,8 @@ public static class MediaOps
         string stage, CancellationToken ct, string? workDir = null)
     {
         // Fails before any process starts when no ffmpeg binary was located.
-        if (FFmpeg.Path_ is null) throw new InvalidOperationException("ffmpeg.exe chyba");
-        var psi = new ProcessStartInfo(FFmpeg.Path_,
+        if (FFmpeg.Path is null) throw new InvalidOperationException("ffmpeg.exe chyba");
+        var psi = new ProcessStartInfo(FFmpeg.Path,
             "-hide_banner -v error -nostdin -progress pipe:1 " + args)
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         if (workDir is not null) psi.WorkingDirectory = workDir;

@@ -72,7 +72,7 @@ public sealed class PcmSource : IDisposable
     {
         try
         {
-            if (FFmpeg.Path_ == null || !File.Exists(Path)) { Ready=false; return; }
+            if (FFmpeg.Path == null || !File.Exists(Path)) { Ready=false; return; }
             Directory.CreateDirectory(Core.ProjectStore.CacheDir);
             var raw = System.IO.Path.Combine(Core.ProjectStore.CacheDir, FFmpeg.CacheKey(Path)+".pcm");
             lock (DecodeLocks.GetOrAdd(raw, _ => new object()))
@@ -81,7 +81,7 @@ public sealed class PcmSource : IDisposable
                 // Decoding into a temp file and moving it into place means a crash or failed run
                 // never leaves a partial cache file that the existence check would accept.
                 var tmp = raw+".tmp";
-                var psi = new System.Diagnostics.ProcessStartInfo(FFmpeg.Path_)
+                var psi = new System.Diagnostics.ProcessStartInfo(FFmpeg.Path)
                 { UseShellExecute=false, CreateNoWindow=true, RedirectStandardError=true };
                 foreach (var a in new[] { "-hide_banner", "-v", "error", "-nostdin", "-y", "-i", Path, "-vn", "-sn",
                     "-ac", Channels.ToString(CultureInfo.InvariantCulture), "-ar", Rate.ToString(CultureInfo.InvariantCulture), "-f", "s16le", tmp })

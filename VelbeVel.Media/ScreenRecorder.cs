@@ -105,10 +105,10 @@ public sealed class ScreenRecorder : IDisposable
     public static List<string> Cameras()
     {
         var cams = new List<string>();
-        if (FFmpeg.Path_ == null) return cams;
+        if (FFmpeg.Path == null) return cams;
         try
         {
-            var psi = new ProcessStartInfo(FFmpeg.Path_!, "-hide_banner -list_devices true -f dshow -i dummy")
+            var psi = new ProcessStartInfo(FFmpeg.Path!, "-hide_banner -list_devices true -f dshow -i dummy")
             { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
             using var p = Process.Start(psi)!;
             // The device list is read from stderr, where ffmpeg prints it; the dummy input makes
@@ -177,14 +177,14 @@ public sealed class ScreenRecorder : IDisposable
 
     public void Start()
     {
-        if (FFmpeg.Path_ == null) throw new InvalidOperationException("ffmpeg.exe sa nenasiel.");
+        if (FFmpeg.Path == null) throw new InvalidOperationException("ffmpeg.exe sa nenasiel.");
         Directory.CreateDirectory(Path.GetDirectoryName(_o.OutPath)!);
         // A random 8-character stem keeps temporary files from separate recordings apart.
         string stem = Path.Combine(Path.GetTempPath(), "velbevel-rec-" + Guid.NewGuid().ToString("N")[..8]);
         _videoTmp = stem + "-v.mp4";
         _micTmp = stem + "-mic.wav";
         _sysTmp = stem + "-sys.wav";
-        var psi = new ProcessStartInfo(FFmpeg.Path_!, VideoArgs(_o, _videoTmp, Exporter.NvencAvailable()))
+        var psi = new ProcessStartInfo(FFmpeg.Path!, VideoArgs(_o, _videoTmp, Exporter.NvencAvailable()))
         { RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false, CreateNoWindow = true };
         _ff = Process.Start(psi) ?? throw new InvalidOperationException("ffmpeg sa nespustil.");
         _ff.ErrorDataReceived += (_, e) =>
@@ -330,7 +330,7 @@ public sealed class ScreenRecorder : IDisposable
         // The video stream is copied without re-encoding; -shortest ends the output at the
         // shortest stream.
         args.Append($"-c:v copy -c:a aac -b:a 192k -shortest \"{_o.OutPath}\"");
-        using var p = Process.Start(new ProcessStartInfo(FFmpeg.Path_!, args.ToString())
+        using var p = Process.Start(new ProcessStartInfo(FFmpeg.Path!, args.ToString())
         { RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true })!;
         string err = await p.StandardError.ReadToEndAsync();
         await p.WaitForExitAsync();

@@ -23,7 +23,7 @@ static class TestMedia
 
     public static void Ff(string args)
     {
-        using var p = Process.Start(new ProcessStartInfo(FFmpeg.Path_ ?? "ffmpeg", "-hide_banner -v error -y " + args) { RedirectStandardError = true })!;
+        using var p = Process.Start(new ProcessStartInfo(FFmpeg.Path ?? "ffmpeg", "-hide_banner -v error -y " + args) { RedirectStandardError = true })!;
         var err = p.StandardError.ReadToEnd(); p.WaitForExit();
         Assert.True(p.ExitCode == 0, err);
     }
