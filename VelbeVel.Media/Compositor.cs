@@ -201,7 +201,7 @@ public sealed class Compositor
         foreach (var effect in p.EffectsAt(tUs))
         {
             if (effect.EffectId == null) continue;
-            foreach (var part in Particles.At(effect.EffectId, effect.Intensity ?? 1, (int)(effect.Seed ?? 0), (tUs - effect.StartUs) / 1_000_000.0, W, H,
+            foreach (var part in Particles.At(effect.EffectId, effect.Intensity ?? 1, effect.Seed ?? 0, (tUs - effect.StartUs) / 1_000_000.0, W, H,
                                               effect.EffectId == "visualizer" ? EffectLevels(p, effect) : null))
                 DrawParticle(c, part, W, H);
         }
