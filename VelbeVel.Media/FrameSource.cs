@@ -151,14 +151,13 @@ public sealed class FrameSource : IFrameSource, IDisposable
             var info = codec.Info;
             var dec = new SKBitmap(info.Width, info.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
             codec.GetPixels(dec.Info, dec.GetPixels());
-            var orient = codec.EncodedOrigin switch
+            bmp = codec.EncodedOrigin switch
             {
                 SKEncodedOrigin.RightTop => Rotate(dec, 90),
                 SKEncodedOrigin.BottomRight => Rotate(dec, 180),
                 SKEncodedOrigin.LeftBottom => Rotate(dec, 270),
                 _ => dec
             };
-            bmp = orient;
         }
         catch { bmp = null; }
         _images[path] = bmp;

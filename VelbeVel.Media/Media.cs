@@ -88,8 +88,7 @@ public static class FFmpeg
         // fresh cache entries; case is folded so Windows paths match.
         var raw = $"{fi.FullName.ToLowerInvariant()}|{fi.Length}|{fi.LastWriteTimeUtc.Ticks}";
         // The first 20 hex characters of the SHA-1 are kept, i.e. 80 bits.
-        var hash = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(raw)))[..20].ToLowerInvariant();
-        return hash;
+        return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(raw)))[..20].ToLowerInvariant();
     }
 
     public sealed record Probe(long DurationUs, int Width, int Height, int RotationDeg, bool HasAudio, bool HasVideo, double Fps);
