@@ -98,13 +98,13 @@ public sealed class AudioMixer : IDisposable
                     : (clip.In + internalUs*spd) / 1e6 * Rate;            // оригинальный pcm
                 for (int i = 0; i < n; i++)
                 {
-                    float l, r2;
+                    float l, r;
                     // At unit rate, rounding to the nearest frame avoids the cost of
                     // interpolation; other rates interpolate between neighbours.
-                    if (Math.Abs(catchUp-1) < 1e-9) { var s = pcm.Sample((long)Math.Round(srcFrame + i)); l=s.l; r2=s.r; }
-                    else { var s = pcm.SampleAt(srcFrame + i*catchUp); l=s.l; r2=s.r; }
+                    if (Math.Abs(catchUp-1) < 1e-9) { var s = pcm.Sample((long)Math.Round(srcFrame + i)); l=s.l; r=s.r; }
+                    else { var s = pcm.SampleAt(srcFrame + i*catchUp); l=s.l; r=s.r; }
                     dstClip[(f+i)*2]   += (float)(l*g);
-                    dstClip[(f+i)*2+1] += (float)(r2*g);
+                    dstClip[(f+i)*2+1] += (float)(r*g);
                 }
             }
             // Состояние reverb по клипу; сброс при разрыве воспроизведения

@@ -98,7 +98,7 @@ public static class BackgroundRemover
                     }
             }
 
-            SKBitmap final_ = outBmp;
+            SKBitmap final = outBmp;
             bool cropped = false;
             if (cropToContent && maxX >= minX && maxY >= minY)
             {
@@ -115,19 +115,19 @@ public static class BackgroundRemover
                     outBmp.ExtractSubset(subset, new SKRectI(cx, cy, cx + cw, cy + ch));
                     // The copy owns its own pixels, so the subset that shares outBmp's memory can
                     // be disposed straight away.
-                    final_ = subset.Copy();
+                    final = subset.Copy();
                     subset.Dispose();
                     cropped = true;
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(outPng)!);
-            using (var img = SKImage.FromBitmap(final_))
+            using (var img = SKImage.FromBitmap(final))
             using (var data = img.Encode(SKEncodedImageFormat.Png, 100))
             using (var fs = File.Create(outPng)) data.SaveTo(fs);
-            var outcome = new Result(outPng, final_.Width, final_.Height, cropped);
+            var outcome = new Result(outPng, final.Width, final.Height, cropped);
             // outBmp is released by its using declaration, so only a separate cropped copy is
             // disposed here, which avoids disposing it twice.
-            if (!ReferenceEquals(final_, outBmp)) final_.Dispose();
+            if (!ReferenceEquals(final, outBmp)) final.Dispose();
             progress?.Report((1, "Hotovo"));
             return outcome;
         }, ct);

@@ -149,8 +149,8 @@ public sealed class Compositor
                 c.SaveLayer();
                 DrawMainClip(c, p, clip, localUs, stepUs, W, H, TransitionState.Idle);
                 using var mask = TransitionMask(ti!, alpha, (int)W, (int)H);
-                using var p2 = new SKPaint { BlendMode = SKBlendMode.DstIn };
-                c.DrawBitmap(mask, new SKRect(0, 0, W, H), p2);
+                using var dstIn = new SKPaint { BlendMode = SKBlendMode.DstIn };
+                c.DrawBitmap(mask, new SKRect(0, 0, W, H), dstIn);
                 c.Restore();
             }
             else DrawMainClip(c, p, clip, localUs, stepUs, W, H, TransitionState.Idle, (float)alpha);
@@ -272,12 +272,12 @@ public sealed class Compositor
             c.Save();
             c.RotateDegrees((float)cur.RotationDeg, x, y);
             c.Scale(pop, pop, x, y);
-            using var textPaint = new SKPaint { FilterQuality = SKFilterQuality.Medium, IsAntialias = true,
+            using var stickerPaint = new SKPaint { FilterQuality = SKFilterQuality.Medium, IsAntialias = true,
                                                 Color = SKColors.White.WithAlpha((byte)Math.Round(255 * alpha)) };
             if (st.ImageUri != null)
             {
                 var bmp = MediaAssets.Bitmap(ProjectStore.LocalPath(st.ImageUri));
-                if (bmp != null) c.DrawBitmap(bmp, box, textPaint);
+                if (bmp != null) c.DrawBitmap(bmp, box, stickerPaint);
             }
             else if (st.StickerId != null)
             {
@@ -292,7 +292,7 @@ public sealed class Compositor
                     c.Scale(size / cull.Width, height / cull.Height);
                     // Stickers fade through a layer because `DrawPicture` does not take the paint
                     // alpha directly.
-                    if (alpha < 1) c.SaveLayer(textPaint);
+                    if (alpha < 1) c.SaveLayer(stickerPaint);
                     c.DrawPicture(stickPic);
                     if (alpha < 1) c.Restore();
                     c.Restore();

@@ -46,8 +46,8 @@ public static class MediaAssets
                 return ft;
             }
             // Any other id is looked up as a bundled .ttf file in assets/fonts.
-            string path2 = Path.Combine(AssetsDir, "fonts", id + ".ttf");
-            ft = File.Exists(path2) ? SKTypeface.FromFile(path2) ?? SKTypeface.Default : SKTypeface.Default;
+            string bundledPath = Path.Combine(AssetsDir, "fonts", id + ".ttf");
+            ft = File.Exists(bundledPath) ? SKTypeface.FromFile(bundledPath) ?? SKTypeface.Default : SKTypeface.Default;
             Fonts[id] = ft;
             return ft;
         }
