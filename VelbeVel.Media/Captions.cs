@@ -41,7 +41,7 @@ public static class Captions
         progress?.Report((0, "Pripravujem zvuk"));
         // Project time is in microseconds, so a 10 s project gives 480000 samples at 48 kHz, which
         // become 160000 samples at 16 kHz after averaging every 3.
-        long n48 = (long)Math.Round(trvanie / 1_000_000.0 * 48000);
+        long n48 = (long)Math.Round(trvanie / 1_000_000.0 * AudioMixer.Rate);
         // The extra slot covers rounding, and the idx check below keeps writes inside the array
         // when n48 is not a multiple of 3.
         var s16 = new float[n48 / 3 + 1];
@@ -56,7 +56,7 @@ public static class Captions
             {
                 ct.ThrowIfCancellationRequested();
                 int pocet48 = (int)Math.Min(48000, n48 - pozicia);
-                mix.Render(pozicia * 1_000_000 / 48000, pocet48, blok);
+                mix.Render(pozicia * 1_000_000 / AudioMixer.Rate, pocet48, blok);
                 for (int i = 0; i < pocet48; i++)
                 {
                     // Left and right are averaged to mono, and each group of 3 mono samples is
