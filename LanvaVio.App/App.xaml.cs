@@ -32,10 +32,10 @@ public partial class App : Application
         VelbeVel.Services.Update.VersionUrl = "https://updates.example/downloads/velbevel/version-lanvavio.json";
 
         // logovanie do súboru, vypnutie VELBEVEL_NOLOG
-        bool ct = e.Args.Contains("--selftest");
+        bool selfTest = e.Args.Contains("--selftest");
         // Logging stays off during the self-test so its stderr report is the only output.
-        Log.Enabled = !ct && System.Environment.GetEnvironmentVariable("VELBEVEL_NOLOG") != "1";
-        if (!ct) Log.Start();
+        Log.Enabled = !selfTest && System.Environment.GetEnvironmentVariable("VELBEVEL_NOLOG") != "1";
+        if (!selfTest) Log.Start();
 
         DispatcherUnhandledException += (_, ex) =>
         {

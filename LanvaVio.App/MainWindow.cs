@@ -151,7 +151,7 @@ public sealed class MainWindow : Window {
             // When the playhead leaves the visible area, the view jumps so the playhead sits 50
             // pixels from the left edge. For example, at 200 frames per pixel, ViewStart = pos −
             // 10000.
-            if (_player.Playing && pos >= 0 && !_wave.XOfVisible(pos))
+            if (_player.Playing && pos >= 0 && !_wave.IsFrameVisible(pos))
                 _wave.ViewStart = Math.Max(0, pos - 50 * _wave.FramesPerPixel);
             _wave.InvalidateVisual();
             // The timer stops itself once the player finishes, and the button label is reset.

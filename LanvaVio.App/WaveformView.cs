@@ -48,7 +48,7 @@ public sealed class WaveformView : FrameworkElement
         InvalidateVisual();
     }
 
-    public bool XOfVisible(int frame) { double x = XOf(frame); return x >= 0 && x <= ActualWidth; }
+    public bool IsFrameVisible(int frame) { double x = XOf(frame); return x >= 0 && x <= ActualWidth; }
 
     /// <summary>
     /// Result is clamped to 0..Frames, so clicks past either end snap to the edges.
