@@ -38,7 +38,7 @@ public static class AudioIO
         // Any input is decoded to raw interleaved stereo float32 at 48 kHz on stdout; -vn drops
         // video streams.
         var psi = new ProcessStartInfo(Ff,
-            $"-hide_banner -v error -i \"{path}\" -vn -ac 2 -ar {48000} -f f32le -")
+            $"-hide_banner -v error -i \"{path}\" -vn -ac 2 -ar {AudioBuffer.DefaultRate} -f f32le -")
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         using var p = Process.Start(psi)!;
         // Stderr is read alongside stdout so neither pipe can fill up and block the process.
@@ -57,7 +57,7 @@ public static class AudioIO
         var bytes = ms.GetBuffer();
         var data = new float[ms.Length / 4];
         Buffer.BlockCopy(bytes, 0, data, 0, data.Length * 4);
-        return new AudioBuffer(data, 2, 48000);
+        return new AudioBuffer(data, 2, AudioBuffer.DefaultRate);
     }
 
     /// <summary>Save an AudioBuffer to a file; the format follows the extension or an explicit choice.</summary>

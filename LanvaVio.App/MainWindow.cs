@@ -257,7 +257,7 @@ public sealed class MainWindow : Window {
         // A comma is accepted as the decimal separator. Zero, negative or unparsable input is
         // ignored, and the length is capped at 3600 s.
         if (val is null || !double.TryParse(val.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double sec) || sec <= 0) return;
-        _audio = AudioBuffer.Silence(Math.Min(sec, 3600), 2, 48000);
+        _audio = AudioBuffer.Silence(Math.Min(sec, 3600), 2, AudioBuffer.DefaultRate);
         _path = null; _dirty = true; _hist.Clear();
         _wave.Audio = _audio;
         _wave.FitAll();
