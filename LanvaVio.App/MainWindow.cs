@@ -151,7 +151,7 @@ public sealed class MainWindow : Window {
             // When the playhead leaves the visible area, the view jumps so the playhead sits 50
             // pixels from the left edge. For example, at 200 frames per pixel, ViewStart = pos −
             // 10000.
-            if (_player.Playing && pos >= 0 && !_wave.XOfVisible(pos))
+            if (_player.Playing && pos >= 0 && !_wave.IsFrameVisible(pos))
                 _wave.ViewStart = Math.Max(0, pos - 50 * _wave.FramesPerPixel);
             _wave.InvalidateVisual();
             // The timer stops itself once the player finishes, and the button label is reset.
@@ -257,7 +257,7 @@ public sealed class MainWindow : Window {
         // A comma is accepted as the decimal separator. Zero, negative or unparsable input is
         // ignored, and the length is capped at 3600 s.
         if (val is null || !double.TryParse(val.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double sec) || sec <= 0) return;
-        _audio = AudioBuffer.Silence(Math.Min(sec, 3600), 2, 48000);
+        _audio = AudioBuffer.Silence(Math.Min(sec, 3600), 2, AudioBuffer.DefaultRate);
         _path = null; _dirty = true; _hist.Clear();
         _wave.Audio = _audio;
         _wave.FitAll();
