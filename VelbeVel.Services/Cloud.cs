@@ -31,7 +31,7 @@ public sealed class CloudProject
     public int Versions { get; set; }
 
     [JsonIgnore]
-    public bool IsPhoto => Aspect == "photo";
+    public bool IsPhoto => Aspect == Cloud.PhotoAspect;
 }
 
 public sealed class CloudVersion
