@@ -116,7 +116,7 @@ public sealed class Cloud
         try { data = await res.Content.ReadFromJsonAsync<JsonElement>(Device.Json, ct).ConfigureAwait(false); }
         catch { throw new CloudException($"Server neodpovedal spravne ({(int)res.StatusCode})."); }
         // A 2xx response is still treated as a failure if it carries an "error" property.
-        if (!res.IsSuccessStatusCode || data.TryGetProperty("error", out var err))
+        if (!res.IsSuccessStatusCode || data.TryGetProperty("error", out _))
         {
             string? msg = data.TryGetProperty("error", out var m) ? m.GetString() : null;
             string? pending = data.TryGetProperty("pending", out var p) && p.ValueKind == JsonValueKind.True
