@@ -238,7 +238,7 @@ public sealed class CloudWindow : Window
         // doc stays null when Run was skipped because another action was busy, or when the
         // download or import failed. In either case the window stays open and the status shows the
         // error.
-        if (doc != null) { Close(); _open(doc!); }
+        if (doc != null) { Close(); _open(doc); }
     }
 
     private async Task Versions(CloudProject p)
