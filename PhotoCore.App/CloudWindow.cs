@@ -180,7 +180,7 @@ public sealed class CloudWindow : Window
             // came down from the cloud therefore keeps uploading to its original project. A value
             // that is not a JSON string is ignored and the document id is used.
             string projectId = fresh.Extra != null && fresh.Extra.TryGetValue(CloudIdKey, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString()! : fresh.Id; // rovnake dielo = rovnaky projekt -> cloud drzi jeho skoré verzie; iny dokument vedla = novy projekt
-            var pr = await C.UploadFileAsync(pkg, projectId, fresh.Name, 0, kind: "photo", progress: progress);
+            var pr = await C.UploadFileAsync(pkg, projectId, fresh.Name, 0, kind: Cloud.PhotoAspect, progress: progress);
             return $"Nahrane: {pr.Name} ({Cloud.FormatBytes(pr.Size)})";
         }
         finally { try { File.Delete(pkg); } catch { } }
